@@ -39,7 +39,7 @@ namespace GmailBackupTool.IMAP
             string email,
             string password,
             bool allowInvalidSslCertificates = false,
-            int timeoutSeconds = 120) : this(host, port, useSsl, email, password, ImapAuthMode.Basic, allowInvalidSslCertificates, timeoutSeconds)
+            int timeoutSeconds = 120) : this(host, port, useSsl, email, password, ImapAuthMode.Password, allowInvalidSslCertificates, timeoutSeconds)
         {
         }
 
@@ -66,7 +66,7 @@ namespace GmailBackupTool.IMAP
 
         public static ImapClientWrapper ForGmailOAuth(string email, string accessToken, int timeoutSeconds = 120)
         {
-            return new ImapClientWrapper("imap.gmail.com", 993, true, email, accessToken, ImapAuthMode.XOAuth2, allowInvalidSslCertificates: false, timeoutSeconds: timeoutSeconds);
+            return new ImapClientWrapper("imap.gmail.com", 993, true, email, accessToken, ImapAuthMode.OAuth2, allowInvalidSslCertificates: false, timeoutSeconds: timeoutSeconds);
         }
 
         public static async Task<Result> TestConnectionAsync(string host, int port, bool useSsl, string email, string password, CancellationToken token = default)
@@ -78,7 +78,7 @@ namespace GmailBackupTool.IMAP
             using var client = new ImapClient();
             try
             {
-                await ConnectAndAuthenticateAsync(client, host, port, useSsl, email, password, ImapAuthMode.Basic, ImapClientSettings.AllowInvalidSslCertificates, ImapClientSettings.TimeoutSeconds, token).ConfigureAwait(false);
+                await ConnectAndAuthenticateAsync(client, host, port, useSsl, email, password, ImapAuthMode.Password, ImapClientSettings.AllowInvalidSslCertificates, ImapClientSettings.TimeoutSeconds, token).ConfigureAwait(false);
                 await client.DisconnectAsync(false, token).ConfigureAwait(false);
                 return Result.Ok();
             }
@@ -104,7 +104,7 @@ namespace GmailBackupTool.IMAP
             using var client = new ImapClient();
             try
             {
-                await ConnectAndAuthenticateAsync(client, "imap.gmail.com", 993, true, email, accessToken, ImapAuthMode.XOAuth2, allowInvalidSsl: false, timeoutSeconds: ImapClientSettings.TimeoutSeconds, token).ConfigureAwait(false);
+                await ConnectAndAuthenticateAsync(client, "imap.gmail.com", 993, true, email, accessToken, ImapAuthMode.OAuth2, allowInvalidSsl: false, timeoutSeconds: ImapClientSettings.TimeoutSeconds, token).ConfigureAwait(false);
                 await client.DisconnectAsync(false, token).ConfigureAwait(false);
                 return Result.Ok();
             }
@@ -127,7 +127,7 @@ namespace GmailBackupTool.IMAP
             if (string.IsNullOrWhiteSpace(host)) return Task.FromResult(Result<List<FolderItem>>.Fail("Gmail server hostname is required."));
             if (string.IsNullOrWhiteSpace(email)) return Task.FromResult(Result<List<FolderItem>>.Fail("Email address is required."));
             if (string.IsNullOrWhiteSpace(password)) return Task.FromResult(Result<List<FolderItem>>.Fail("Password is required."));
-            return GetFoldersWithCountsInternalAsync(host, port, useSsl, email, password, ImapAuthMode.Basic, token);
+            return GetFoldersWithCountsInternalAsync(host, port, useSsl, email, password, ImapAuthMode.Password, token);
         }
 
         public static Task<Result<List<FolderItem>>> GetFoldersAsync(string host, int port, bool useSsl, string email, string password, CancellationToken token = default)
@@ -135,21 +135,21 @@ namespace GmailBackupTool.IMAP
             if (string.IsNullOrWhiteSpace(host)) return Task.FromResult(Result<List<FolderItem>>.Fail("IMAP server hostname is required."));
             if (string.IsNullOrWhiteSpace(email)) return Task.FromResult(Result<List<FolderItem>>.Fail("Email address is required."));
             if (string.IsNullOrWhiteSpace(password)) return Task.FromResult(Result<List<FolderItem>>.Fail("Password is required."));
-            return GetFoldersInternalAsync(host, port, useSsl, email, password, ImapAuthMode.Basic, includeCounts: false, token: token);
+            return GetFoldersInternalAsync(host, port, useSsl, email, password, ImapAuthMode.Password, includeCounts: false, token: token);
         }
 
         public static Task<Result<List<FolderItem>>> GetFoldersWithCountsOAuthAsync(string email, string accessToken, CancellationToken token = default)
         {
             if (string.IsNullOrWhiteSpace(email)) return Task.FromResult(Result<List<FolderItem>>.Fail("Email address is required."));
             if (string.IsNullOrWhiteSpace(accessToken)) return Task.FromResult(Result<List<FolderItem>>.Fail("Access token is required."));
-            return GetFoldersWithCountsInternalAsync("imap.gmail.com", 993, true, email, accessToken, ImapAuthMode.XOAuth2, token);
+            return GetFoldersWithCountsInternalAsync("imap.gmail.com", 993, true, email, accessToken, ImapAuthMode.OAuth2, token);
         }
 
         public static Task<Result<List<FolderItem>>> GetFoldersOAuthAsync(string email, string accessToken, CancellationToken token = default)
         {
             if (string.IsNullOrWhiteSpace(email)) return Task.FromResult(Result<List<FolderItem>>.Fail("Email address is required."));
             if (string.IsNullOrWhiteSpace(accessToken)) return Task.FromResult(Result<List<FolderItem>>.Fail("Access token is required."));
-            return GetFoldersInternalAsync("imap.gmail.com", 993, true, email, accessToken, ImapAuthMode.XOAuth2, includeCounts: false, token: token);
+            return GetFoldersInternalAsync("imap.gmail.com", 993, true, email, accessToken, ImapAuthMode.OAuth2, includeCounts: false, token: token);
         }
 
         private static async Task<Result<List<FolderItem>>> GetFoldersWithCountsInternalAsync(
@@ -286,7 +286,7 @@ namespace GmailBackupTool.IMAP
             }
             catch (AuthenticationException authEx)
             {
-                return _authMode == ImapAuthMode.XOAuth2
+                return _authMode == ImapAuthMode.OAuth2
                     ? Result.Fail($"OAuth authentication rejected by the server.\n\n{authEx.Message}")
                     : Result.Fail(BuildAuthFailMessage(_email, _host, authEx.Message));
             }
@@ -338,7 +338,7 @@ namespace GmailBackupTool.IMAP
 
             await client.ConnectAsync(host, port, socketOptions, token).ConfigureAwait(false);
 
-            if (authMode == ImapAuthMode.XOAuth2)
+            if (authMode == ImapAuthMode.OAuth2)
             {
                 var oauth2 = new SaslMechanismOAuth2(email, credential);
                 await client.AuthenticateAsync(oauth2, token).ConfigureAwait(false);

@@ -799,7 +799,7 @@ namespace GmailBackupTool.UI.Views
                     exportOptions,
                     CreateExportProgressReporter(multiAccountIndex, multiAccountTotal),
                     token,
-                    expectedTotal: ResolveExpectedEmailTotal(p));
+                    expectedEmailTotal: ResolveExpectedEmailTotal(p));
             }
 
             Action<SavedEmlEvent> onSavedEml = null;
@@ -1235,7 +1235,7 @@ namespace GmailBackupTool.UI.Views
         private static ExportFormat ParseFormat(string format)
         {
             ExportFormat parsed;
-            return Enum.TryParse(format, true, out parsed) ? parsed : ExportFormat.Eml;
+            return Enum.TryParse(format, true, out parsed) ? parsed : ExportFormat.EML;
         }
 
         private void StartElapsedTimer()

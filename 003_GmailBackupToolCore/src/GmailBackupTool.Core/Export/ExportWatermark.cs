@@ -185,7 +185,7 @@ namespace GmailBackupTool.Core.Export
                 double cy = height / 2.0;
 
                 var brush = CreatePdfBrush();
-                var font = new XFont(FontFamily, fontSize, XFontStyle.Regular);
+                var font = new XFont(FontFamily, fontSize, XFontStyleEx.Regular);
 
                 gfx.Save();
                 gfx.TranslateTransform((float)cx, (float)cy);

@@ -8,12 +8,12 @@ namespace GmailBackupTool.Core.Export
     public static class HybridExportPolicy
     {
         /// <summary>
-        /// EML and TXT are streamed directly from the PST (no temp files on the hybrid path).
-        /// HTML, PDF, and MSG require a native PST reader.
+        /// PST and MBOX are written while downloading (StreamingMailboxExporter's container sessions).
+        /// EML, HTML, PDF, and MSG are exported from the EML cache afterwards (ExportEngine).
         /// </summary>
         public static bool UsesStreamingPipeline(ExportFormat format)
         {
-            return format == ExportFormat.EML || format == ExportFormat.TXT;
+            return format == ExportFormat.PST || format == ExportFormat.MBOX;
         }
     }
 }

@@ -6,8 +6,6 @@ using GmailBackupTool.Common.Models;
 using GmailBackupTool.Core.Export;
 using GmailBackupTool.Core.Licensing;
 using GmailBackupTool.Core.Pipelines;
-using GmailBackupTool.Core.Serializers;
-using GmailBackupTool.Core.Utilities;
 using GmailBackupTool.OAuth;
 using GmailBackupTool.Storage;
 using GmailBackupTool.IMAP;

@@ -14,13 +14,13 @@ namespace GmailBackupTool.UI.Helpers
 
             if (string.Equals(format, "PST", StringComparison.OrdinalIgnoreCase))
             {
-                selectedLayoutMode = ExportLayoutMode.SinglePst;
+                selectedLayoutMode = ExportLayoutMode.SingleMailboxFile;
                 return true;
             }
 
             if (string.Equals(format, "MBOX", StringComparison.OrdinalIgnoreCase))
             {
-                selectedLayoutMode = ExportLayoutMode.SingleMbox;
+                selectedLayoutMode = ExportLayoutMode.SingleMailboxFile;
                 return true;
             }
 

@@ -58,7 +58,7 @@ namespace GmailBackupTool.UI.Services
             if (Enum.TryParse(outputFormat, true, out format))
                 return format;
 
-            return ExportFormat.Eml;
+            return ExportFormat.EML;
         }
     }
 }

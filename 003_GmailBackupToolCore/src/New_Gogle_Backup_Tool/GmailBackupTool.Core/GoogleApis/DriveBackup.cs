@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 
 namespace GmailBackupTool.Core.GoogleApis
 {
@@ -42,5 +44,53 @@ namespace GmailBackupTool.Core.GoogleApis
         public bool KeepDuplicateNames { get; set; } = true;
         public bool CreateManifest { get; set; } = false;
         public bool ExportShortcutsAsText { get; set; } = true;
+    }
+    public class DriveBackupItemSummary : INotifyPropertyChanged
+    {
+        private bool _isChecked;
+        private List<DriveBackupItemSummary> _children = new List<DriveBackupItemSummary>();
+
+        public event PropertyChangedEventHandler PropertyChanged;
+
+        public string Id { get; set; }
+        public string DisplayName { get; set; }
+        public string TypeLabel { get; set; }
+        public int Count { get; set; }
+
+        public bool IsChecked
+        {
+            get => _isChecked;
+            set
+            {
+                if (_isChecked == value) return;
+                _isChecked = value;
+                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(IsChecked)));
+            }
+        }
+
+        public List<DriveBackupItemSummary> Children
+        {
+            get => _children;
+            set => _children = value ?? new List<DriveBackupItemSummary>();
+        }
+    }
+
+    public class DriveBackupProgressInfo
+    {
+        public int TotalFiles { get; set; }
+        public int FilesProcessed { get; set; }
+        public int FilesExported { get; set; }
+        public string CurrentItem { get; set; }
+        public string StatusMessage { get; set; }
+
+        public int PercentComplete
+        {
+            get
+            {
+                if (TotalFiles > 0)
+                    return Math.Max(0, Math.Min(100, (int)Math.Round((FilesProcessed * 100.0) / TotalFiles)));
+                return 0;
+            }
+        }
     }
 }

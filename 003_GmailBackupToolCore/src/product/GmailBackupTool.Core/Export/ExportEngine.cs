@@ -31,6 +31,7 @@ using MimeKit;
 using MsgKit;
 
 using MsgKit.Enums;
+using Task = System.Threading.Tasks.Task;
 
 namespace GmailBackupTool.Core.Export
 {
@@ -87,8 +88,8 @@ namespace GmailBackupTool.Core.Export
             if (string.IsNullOrWhiteSpace(exportOptions.ExportSessionFolder))
                 exportOptions.ExportSessionFolder = ExportMailboxLayout.CreateExportSessionFolderName();
             exportOptions.SelectedFolderPaths = new List<string>();
-            if (format == ExportFormat.Pst)
-                exportOptions.LayoutMode = ExportLayoutMode.Mailbox;
+            if (format == ExportFormat.PST)
+                exportOptions.LayoutMode = ExportLayoutMode.SingleMailboxFile;
 
             try
             {
@@ -132,25 +133,25 @@ namespace GmailBackupTool.Core.Export
             IProgress<ExportProgressInfo> progress,
             CancellationToken token)
         {
-            if (format == ExportFormat.Pst)
+            if (format == ExportFormat.PST)
             {
                 await ExportPstMailboxAsync(plan, exportOptions, progress, token).ConfigureAwait(false);
                 return;
             }
 
-            if (format == ExportFormat.Mbox)
+            if (format == ExportFormat.MBOX)
             {
                 await ExportMboxMailboxAsync(plan, progress, token).ConfigureAwait(false);
                 return;
             }
 
-            if (format != ExportFormat.Pdf)
-                exportOptions.LayoutMode = ExportLayoutMode.Individual;
+            if (format != ExportFormat.PDF)
+                exportOptions.LayoutMode = ExportLayoutMode.OneFilePerEmail;
 
             int done = 0;
             int total = plan.TotalEmails;
 
-            if (exportOptions.LayoutMode == ExportLayoutMode.Merged)
+            if (exportOptions.LayoutMode == ExportLayoutMode.OneFilePerFolder)
             {
                 foreach (var folder in plan.Folders)
                 {
@@ -172,7 +173,7 @@ namespace GmailBackupTool.Core.Export
                 return;
             }
 
-            if (format == ExportFormat.Pdf)
+            if (format == ExportFormat.PDF)
             {
                 await ExportPdfPerEmailAsync(plan, progress, token).ConfigureAwait(false);
                 return;
@@ -480,7 +481,7 @@ namespace GmailBackupTool.Core.Export
             return PdfDocumentComposer.BuildEmailExport(
                 pdf,
                 attachments,
-                embedPortableFiles: embedPortableFiles,
+                embedPortableFilesInCatalog: embedPortableFiles,
                 watermarkEachPage: watermarkEachPage);
         }
 
@@ -518,23 +519,23 @@ namespace GmailBackupTool.Core.Export
 
             switch (format)
             {
-                case ExportFormat.Pdf:
+                case ExportFormat.PDF:
                     await ExportPdfSingleAsync(message, destPath, embedded, token).ConfigureAwait(false);
                     break;
 
-                case ExportFormat.Html:
+                case ExportFormat.HTML:
                     var html = BuildHtmlEmail(message, embedded);
                     await WriteAllTextAsync(destPath, html, token).ConfigureAwait(false);
                     break;
 
-                case ExportFormat.Eml:
+                case ExportFormat.EML:
                     await WriteAllBytesAsync(
                         destPath,
                         ExportWatermark.ApplyToEmlBytes(readResult.Value),
                         token).ConfigureAwait(false);
                     break;
 
-                case ExportFormat.Msg:
+                case ExportFormat.MSG:
                     await WriteMsgFileAsync(message, destPath, token, embedded).ConfigureAwait(false);
                     break;
             }
