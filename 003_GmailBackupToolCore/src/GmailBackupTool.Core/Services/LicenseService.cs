@@ -91,7 +91,7 @@ namespace GmailBackupTool.Core.Services
                 using (var client = CreateHttpClient())
                 {
                     var response = await client
-                        .PostAsync(ActivationEndpoint, content, token)
+                        .PostAsync(ServiceEndpoints.LicenseServer(ActivationEndpoint), content, token)
                         .ConfigureAwait(false);
 
                     string body = await response.Content
@@ -172,7 +172,7 @@ namespace GmailBackupTool.Core.Services
 
                 using (var client = CreateHttpClient())
                 {
-                    await client.PostAsync(DeactivationEndpoint, content, token)
+                    await client.PostAsync(ServiceEndpoints.LicenseServer(DeactivationEndpoint), content, token)
                         .ConfigureAwait(false);
                 }
             }

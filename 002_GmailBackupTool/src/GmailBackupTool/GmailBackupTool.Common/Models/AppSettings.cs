@@ -14,7 +14,7 @@ namespace GmailBackupTool.Common.Models
         public bool VerifyIntegrity { get; set; } = true;
         public bool AllowInvalidSslCertificates { get; set; } = false;
         public int ImapTimeoutSeconds { get; set; } = 120;
-        public bool DisableLicenseModeForTesting { get; set; } = true;
+        public bool DisableLicenseModeForTesting { get; set; } = false;
         public string EncryptionKeyStoragePath { get; set; } = DefaultEncryptionKeyStoragePath;
 
         private static readonly string AppDataRoot = Path.Combine(
