@@ -25,21 +25,31 @@ namespace GmailBackupTool.Tests
 
         public int Port { get; }
 
+        /// <summary>The IMAPS listener (snake-oil certificate), where XOAUTH2 tokens are checked against the Google stand-in.</summary>
+        public int TlsPort { get; }
+
         public DovecotFixture()
         {
             _base = TempDir.Create("dovecot");
             Port = FreePort();
+            TlsPort = FreePort();
             Directory.CreateDirectory(Path.Combine(_base, "run"));
             Directory.CreateDirectory(Path.Combine(_base, "mail"));
             File.WriteAllText(Path.Combine(_base, "passwd"), string.Empty);
+            File.WriteAllText(Path.Combine(_base, "oauth2.conf.ext"), $@"introspection_mode = auth
+introspection_url = {GoogleStandInFixture.SharedServer.BaseUrl}/oauth2/v3/userinfo
+username_attribute = email
+");
             _config = Path.Combine(_base, "dovecot.conf");
             File.WriteAllText(_config, $@"protocols = imap
 listen = 127.0.0.1
 base_dir = {_base}/run
 state_dir = {_base}/run
-ssl = no
+ssl = yes
+ssl_cert = </etc/ssl/certs/ssl-cert-snakeoil.pem
+ssl_key = </etc/ssl/private/ssl-cert-snakeoil.key
 disable_plaintext_auth = no
-auth_mechanisms = plain login
+auth_mechanisms = plain login xoauth2 oauthbearer
 log_path = {_base}/dovecot.log
 service imap-login {{
   inet_listener imap {{
@@ -47,12 +57,18 @@ service imap-login {{
     port = {Port}
   }}
   inet_listener imaps {{
-    port = 0
+    address = 127.0.0.2
+    port = {TlsPort}
   }}
 }}
 passdb {{
   driver = passwd-file
   args = scheme=PLAIN username_format=%u {_base}/passwd
+}}
+passdb {{
+  driver = oauth2
+  mechanisms = xoauth2 oauthbearer
+  args = {_base}/oauth2.conf.ext
 }}
 userdb {{
   driver = static
@@ -60,6 +76,9 @@ userdb {{
 }}
 mail_location = maildir:{_base}/mail/%u/Maildir
 first_valid_uid = 1
+local 127.0.0.1 {{
+  ssl = no
+}}
 ");
             Run("chown", $"-R dovecot:dovecot {_base}/mail");
             Run("chmod", $"755 {_base}");
@@ -70,9 +89,9 @@ first_valid_uid = 1
         }
 
         /// <summary>A new, empty mailbox user.</summary>
-        public string CreateUser()
+        public string CreateUser(string user = null)
         {
-            string user = $"user{Interlocked.Increment(ref _users)}@example.test";
+            user ??= $"user{Interlocked.Increment(ref _users)}@example.test";
             File.AppendAllText(Path.Combine(_base, "passwd"), $"{user}:{{PLAIN}}{Password}\n");
             return user;
         }

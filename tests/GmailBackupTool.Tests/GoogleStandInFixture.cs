@@ -9,23 +9,29 @@ using Xunit;
 
 namespace GmailBackupTool.Tests
 {
-    /// <summary>One Google stand-in for the whole run; the tests that use it run one at a time.</summary>
+    /// <summary>One Google stand-in for the whole run; the tests run one at a time.</summary>
     [CollectionDefinition("Google")]
     public class GoogleCollection : ICollectionFixture<GoogleStandInFixture> { }
 
-    public class GoogleStandInFixture : IDisposable
+    public class GoogleStandInFixture
     {
-        public GoogleStandInServer Server { get; }
-        public string Email => File.ReadAllText(Path.Combine(Server.DataFolder, "account.txt")).Trim();
-
-        public GoogleStandInFixture()
+        private static readonly Lazy<GoogleStandInServer> Shared = new Lazy<GoogleStandInServer>(() =>
         {
-            Server = new GoogleStandInServer(Path.Combine(AppContext.BaseDirectory, "GoogleData"));
-            Server.Start();
-            Environment.SetEnvironmentVariable(ServiceEndpoints.GoogleBaseUrlVariable, Server.BaseUrl);
-            Environment.SetEnvironmentVariable(ServiceEndpoints.LicenseServerUrlVariable, Server.BaseUrl);
+            var server = new GoogleStandInServer(Path.Combine(AppContext.BaseDirectory, "GoogleData"));
+            server.Start();
+            Environment.SetEnvironmentVariable(ServiceEndpoints.GoogleBaseUrlVariable, server.BaseUrl);
+            Environment.SetEnvironmentVariable(ServiceEndpoints.LicenseServerUrlVariable, server.BaseUrl);
             GoogleOAuthService.EmbeddedBrowserFactory = FollowWithoutBrowser;
-        }
+            return server;
+        });
+
+        /// <summary>The one stand-in of the test run, started on first use.</summary>
+        public static GoogleStandInServer SharedServer => Shared.Value;
+
+        public GoogleStandInFixture() => _ = Shared.Value;
+
+        public GoogleStandInServer Server => SharedServer;
+        public string Email => File.ReadAllText(Path.Combine(Server.DataFolder, "account.txt")).Trim();
 
         /// <summary>Signs in through the stand-in and returns a service whose store holds the token.</summary>
         public GoogleOAuthService SignIn(out string tokensFolder)
@@ -54,8 +60,6 @@ namespace GmailBackupTool.Tests
                 ErrorMessage = code == null ? "Sign-in was cancelled." : null
             };
         }
-
-        public void Dispose() => Server.Dispose();
     }
 
     public static class TempDir

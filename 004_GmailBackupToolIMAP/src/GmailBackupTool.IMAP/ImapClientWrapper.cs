@@ -66,7 +66,7 @@ namespace GmailBackupTool.IMAP
 
         public static ImapClientWrapper ForGmailOAuth(string email, string accessToken, int timeoutSeconds = 120)
         {
-            return new ImapClientWrapper("imap.gmail.com", 993, true, email, accessToken, ImapAuthMode.OAuth2, allowInvalidSslCertificates: false, timeoutSeconds: timeoutSeconds);
+            return new ImapClientWrapper(ServiceEndpoints.GmailImapHost, ServiceEndpoints.GmailImapPort, true, email, accessToken, ImapAuthMode.OAuth2, allowInvalidSslCertificates: false, timeoutSeconds: timeoutSeconds);
         }
 
         public static async Task<Result> TestConnectionAsync(string host, int port, bool useSsl, string email, string password, CancellationToken token = default)
@@ -104,7 +104,7 @@ namespace GmailBackupTool.IMAP
             using var client = new ImapClient();
             try
             {
-                await ConnectAndAuthenticateAsync(client, "imap.gmail.com", 993, true, email, accessToken, ImapAuthMode.OAuth2, allowInvalidSsl: false, timeoutSeconds: ImapClientSettings.TimeoutSeconds, token).ConfigureAwait(false);
+                await ConnectAndAuthenticateAsync(client, ServiceEndpoints.GmailImapHost, ServiceEndpoints.GmailImapPort, true, email, accessToken, ImapAuthMode.OAuth2, ImapClientSettings.AllowInvalidSslCertificates, timeoutSeconds: ImapClientSettings.TimeoutSeconds, token).ConfigureAwait(false);
                 await client.DisconnectAsync(false, token).ConfigureAwait(false);
                 return Result.Ok();
             }
@@ -142,14 +142,14 @@ namespace GmailBackupTool.IMAP
         {
             if (string.IsNullOrWhiteSpace(email)) return Task.FromResult(Result<List<FolderItem>>.Fail("Email address is required."));
             if (string.IsNullOrWhiteSpace(accessToken)) return Task.FromResult(Result<List<FolderItem>>.Fail("Access token is required."));
-            return GetFoldersWithCountsInternalAsync("imap.gmail.com", 993, true, email, accessToken, ImapAuthMode.OAuth2, token);
+            return GetFoldersWithCountsInternalAsync(ServiceEndpoints.GmailImapHost, ServiceEndpoints.GmailImapPort, true, email, accessToken, ImapAuthMode.OAuth2, token);
         }
 
         public static Task<Result<List<FolderItem>>> GetFoldersOAuthAsync(string email, string accessToken, CancellationToken token = default)
         {
             if (string.IsNullOrWhiteSpace(email)) return Task.FromResult(Result<List<FolderItem>>.Fail("Email address is required."));
             if (string.IsNullOrWhiteSpace(accessToken)) return Task.FromResult(Result<List<FolderItem>>.Fail("Access token is required."));
-            return GetFoldersInternalAsync("imap.gmail.com", 993, true, email, accessToken, ImapAuthMode.OAuth2, includeCounts: false, token: token);
+            return GetFoldersInternalAsync(ServiceEndpoints.GmailImapHost, ServiceEndpoints.GmailImapPort, true, email, accessToken, ImapAuthMode.OAuth2, includeCounts: false, token: token);
         }
 
         private static async Task<Result<List<FolderItem>>> GetFoldersWithCountsInternalAsync(

@@ -76,8 +76,8 @@ namespace GmailBackupTool.Core.Services
             if (testResult.IsFailure)
                 return Result<BackupJob>.Fail(testResult.ErrorMessage);
 
-            options.ImapHost     = "imap.gmail.com";
-            options.Port         = 993;
+            options.ImapHost     = ServiceEndpoints.GmailImapHost;
+            options.Port         = ServiceEndpoints.GmailImapPort;
             options.UseSsl       = true;
             options.AuthMode     = ImapAuthMode.OAuth2;
 
