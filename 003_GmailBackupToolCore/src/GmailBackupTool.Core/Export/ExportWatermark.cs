@@ -176,6 +176,7 @@ namespace GmailBackupTool.Core.Export
 
         private static void DrawDiagonalWatermark(PdfPage page)
         {
+            PdfFontSetup.EnsureConfigured();
             using (var gfx = XGraphics.FromPdfPage(page, XGraphicsPdfPageOptions.Append))
             {
                 double width = page.Width.Point;

@@ -360,7 +360,7 @@ public sealed class StreamingMailboxExporter : IDisposable
         return result;
     }
 
-    private static HashSet<string> BuildSelectedFolderSet(ExportOptions options)
+    internal static HashSet<string> BuildSelectedFolderSet(ExportOptions options)
     {
         var set = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         if (options?.SelectedFolderPaths == null)
@@ -375,7 +375,7 @@ public sealed class StreamingMailboxExporter : IDisposable
         return set;
     }
 
-    private static Dictionary<string, string> BuildSanitisedFolderMap(
+    internal static Dictionary<string, string> BuildSanitisedFolderMap(
         Dictionary<string, string>? folderDisplayNames)
     {
         var map = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
@@ -394,7 +394,7 @@ public sealed class StreamingMailboxExporter : IDisposable
         return map;
     }
 
-    private static bool IsSelectedFolder(string fullImapPath, string sanitisedFolder, HashSet<string> selectedFolders)
+    internal static bool IsSelectedFolder(string fullImapPath, string sanitisedFolder, HashSet<string> selectedFolders)
     {
         if (selectedFolders.Contains(fullImapPath))
             return true;
@@ -411,7 +411,7 @@ public sealed class StreamingMailboxExporter : IDisposable
         return false;
     }
 
-    private static string ResolveDisplayName(
+    internal static string ResolveDisplayName(
         string fullImapPath,
         string sanitisedFolder,
         Dictionary<string, string>? folderDisplayNames)
@@ -424,7 +424,7 @@ public sealed class StreamingMailboxExporter : IDisposable
         return sanitisedFolder.Replace('_', ' ');
     }
 
-    private static string? GetRelativePath(string root, string fullPath)
+    internal static string? GetRelativePath(string root, string fullPath)
     {
         var normalizedRoot = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
         var normalizedFull = Path.GetFullPath(fullPath);

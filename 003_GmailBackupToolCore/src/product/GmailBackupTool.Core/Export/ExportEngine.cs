@@ -1001,6 +1001,7 @@ namespace GmailBackupTool.Core.Export
             if (string.IsNullOrWhiteSpace(html))
                 html = "<html><body></body></html>";
 
+            PdfFontSetup.EnsureConfigured();
             EventHandler<TheArtOfDev.HtmlRenderer.Core.Entities.HtmlImageLoadEventArgs> onImageLoad = OnPdfImageLoad;
             var document = TheArtOfDev.HtmlRenderer.PdfSharp.PdfGenerator.GeneratePdf(
                 html,
@@ -1094,7 +1095,7 @@ namespace GmailBackupTool.Core.Export
             var senderAddr = sender?.Address ?? "unknown@unknown.com";
             var senderName = sender?.Name    ?? "Unknown";
 
-            var msg = new Email(
+            using var msg = new Email(
                 new Sender(senderAddr, senderName,
                     AddressType.Smtp, MessageFormat.TextAndHtml, false, true),
                 message.Subject ?? string.Empty,

@@ -1,0 +1,185 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading.Tasks;
+using GmailBackupTool.Common.Models;
+using GmailBackupTool.Core.Export;
+using GmailBackupTool.Core.Services;
+using GmailBackupTool.Storage;
+using MimeKit;
+using Xunit;
+
+namespace GmailBackupTool.Tests
+{
+    [Collection("Imap")]
+    public class EmailExportTests
+    {
+        private readonly DovecotFixture _imap;
+
+        public EmailExportTests(DovecotFixture imap) => _imap = imap;
+
+        /// <summary>
+        /// The program's sequence for one account (BackupProgressView.ExecuteHybridBackupExportAsync):
+        /// reset, download (streaming into the exporter where the policy says so), export, clean up.
+        /// Returns the export session folder.
+        /// </summary>
+        private async Task<string> BackupAndExportAsync(ExportFormat format, ExportLayoutMode layout = ExportLayoutMode.OneFilePerEmail)
+        {
+            string user = _imap.CreateUser();
+            TestMail.SeedStandard(_imap, user, OnePagePdf("Attached PDF page text"));
+            string destination = TempDir.Create("export");
+            var db = new DatabaseService(Path.Combine(destination, "test.db"));
+            var storage = new StorageService(destination, false, false, null);
+            var options = TestMail.Options(user, destination, _imap, format);
+            var exportOptions = new ExportOptions
+            {
+                LayoutMode = layout,
+                AccountEmail = user,
+                OutputFolder = destination,
+                ExportSessionFolder = ExportMailboxLayout.CreateExportSessionFolderName()
+            };
+
+            await PostExportCleanup.PrepareForFullExportBackupAsync(storage, db, user);
+            StreamingMailboxExporter streaming = HybridExportPolicy.UsesStreamingPipeline(format)
+                ? new StreamingMailboxExporter(storage, db, format, exportOptions, null, default)
+                : null;
+            var backup = await new BackupService(db, storage).RunAsync(options, DovecotFixture.Password, null, default, null, streaming == null ? null : streaming.TryEnqueue);
+            Assert.True(backup.IsSuccess, backup.ErrorMessage);
+
+            var export = streaming != null
+                ? await streaming.CompleteAsync(user, backup.Value.EmailsProcessed)
+                : await new ExportEngine(storage, db).ExportAsync(user, format, destination, exportOptions);
+            streaming?.Dispose();
+            Assert.True(export.IsSuccess, export.ErrorMessage);
+
+            Assert.True((await PostExportCleanup.CleanupAfterSuccessfulExportAsync(storage, db, user)).IsSuccess);
+            Assert.False(Directory.Exists(Path.Combine(destination, user, ".backup")));
+            Assert.Empty(await db.GetMessagesByAccountAsync(user));
+
+            return Path.Combine(destination, user, exportOptions.ExportSessionFolder);
+        }
+
+        [Fact]
+        public async Task Eml_OneFilePerMessage_KeepsMessageIds_AndWatermark()
+        {
+            string session = await BackupAndExportAsync(ExportFormat.EML);
+
+            var files = Directory.GetFiles(session, "*.eml", SearchOption.AllDirectories);
+            Assert.Equal(6, files.Length);
+            Assert.Equal(2, Directory.GetDirectories(session).Length);
+            var messages = files.Select(f => MimeMessage.Load(f)).ToList();
+            Assert.Contains(messages, m => m.MessageId == TestMail.SharedMessageId);
+            Assert.All(messages, m => Assert.Contains(ExportWatermark.Text, m.TextBody ?? m.HtmlBody));
+        }
+
+        [Fact]
+        public async Task Mbox_OneFilePerFolder_ParsesBack_AndEscapesFromLines()
+        {
+            string session = await BackupAndExportAsync(ExportFormat.MBOX);
+
+            var files = Directory.GetFiles(session, "*.mbox", SearchOption.AllDirectories);
+            Assert.Equal(2, files.Length);
+            string inbox = Assert.Single(files, f => Path.GetFileName(f) == "INBOX.mbox");
+            var parsed = new List<MimeMessage>();
+            foreach (string file in files)
+            {
+                using var stream = File.OpenRead(file);
+                var parser = new MimeParser(stream, MimeFormat.Mbox);
+                while (!parser.IsEndOfStream)
+                    parsed.Add(parser.ParseMessage());
+            }
+            Assert.Equal(6, parsed.Count);
+            Assert.Contains(">From the start of a line.", File.ReadAllText(inbox));
+            Assert.Contains("From the start of a line.", parsed.Single(m => m.Subject == "Plain hello").TextBody);
+        }
+
+        [Fact]
+        public async Task Html_OneFilePerMessage_WithBodyAndInlineImage()
+        {
+            string session = await BackupAndExportAsync(ExportFormat.HTML);
+
+            Assert.Equal(6, Directory.GetFiles(session, "*.html", SearchOption.AllDirectories).Length);
+            string html = File.ReadAllText(Path.Combine(session, "INBOX", "HTML news.html"));
+            Assert.Contains("<b>news</b>", html);
+            Assert.Contains("data:image/png;base64," + Convert.ToBase64String(TestMail.Png), html);
+            Assert.DoesNotContain("cid:", html);
+        }
+
+        [Fact]
+        public async Task Msg_OneFilePerMessage_ReadsBackWithRecipientsAndAttachment()
+        {
+            string session = await BackupAndExportAsync(ExportFormat.MSG);
+
+            Assert.Equal(6, Directory.GetFiles(session, "*.msg", SearchOption.AllDirectories).Length);
+            using var msg = new MsgReader.Outlook.Storage.Message(Path.Combine(session, "INBOX", "With attachment.msg"));
+            Assert.Equal("With attachment", msg.Subject);
+            Assert.Equal("alice@example.test", msg.Sender.Email);
+            Assert.Contains(msg.Recipients, r => r.Email == "bob@example.test");
+            Assert.Contains(msg.Recipients, r => r.Email == "carol@example.test");
+            var attachment = Assert.Single(msg.Attachments.OfType<MsgReader.Outlook.Storage.Attachment>());
+            Assert.Equal("report.pdf", attachment.FileName);
+        }
+
+        [Fact]
+        public async Task Pdf_PerEmailAndPerFolder_AreRealPdfsWithTextAttachmentPagesAndWatermark()
+        {
+            string perEmail = await BackupAndExportAsync(ExportFormat.PDF);
+            Assert.Empty(Directory.GetFiles(perEmail, "*.html", SearchOption.AllDirectories));
+            Assert.Equal(6, Directory.GetFiles(perEmail, "*.pdf", SearchOption.AllDirectories).Length);
+            string withAttachment = Path.Combine(perEmail, "INBOX", "With attachment.pdf");
+            string text = PdfToText(withAttachment);
+            Assert.Contains("With attachment", text);
+            Assert.Contains("See the attached file.", text);
+            Assert.Contains("Attached PDF page text", text);
+            Assert.Contains(ExportWatermark.Text, System.Text.RegularExpressions.Regex.Replace(text, @"\s", ""));
+            Assert.Contains("Hello in plain text.", PdfToText(Path.Combine(perEmail, "INBOX", "Plain hello.pdf")));
+
+            string perFolder = await BackupAndExportAsync(ExportFormat.PDF, ExportLayoutMode.OneFilePerFolder);
+            var merged = Directory.GetFiles(perFolder, "*.pdf", SearchOption.AllDirectories);
+            Assert.Equal(2, merged.Length);
+            string inbox = PdfToText(Assert.Single(merged, f => Path.GetFileName(f) == "INBOX.pdf"));
+            Assert.Contains("Plain hello", inbox);
+            Assert.Contains("Rich news body", inbox);
+            Assert.Contains("Attached PDF page text", inbox);
+        }
+
+        private static string PdfToText(string path)
+        {
+            using var process = Process.Start(new ProcessStartInfo("pdftotext", $"-raw \"{path}\" -") { RedirectStandardOutput = true });
+            string text = process.StandardOutput.ReadToEnd();
+            process.WaitForExit();
+            Assert.Equal(0, process.ExitCode);
+            return text;
+        }
+
+        /// <summary>A one-page PDF (standard Helvetica font, nothing embedded) showing the given text.</summary>
+        private static byte[] OnePagePdf(string text)
+        {
+            string stream = $"BT /F1 18 Tf 72 720 Td ({text}) Tj ET";
+            var objects = new[]
+            {
+                "<< /Type /Catalog /Pages 2 0 R >>",
+                "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
+                "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 612 792] /Contents 4 0 R /Resources << /Font << /F1 5 0 R >> >> >>",
+                $"<< /Length {stream.Length} >>\nstream\n{stream}\nendstream",
+                "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica >>"
+            };
+            var pdf = new StringBuilder("%PDF-1.4\n");
+            var offsets = new List<int>();
+            for (int i = 0; i < objects.Length; i++)
+            {
+                offsets.Add(pdf.Length);
+                pdf.Append($"{i + 1} 0 obj\n{objects[i]}\nendobj\n");
+            }
+            int xref = pdf.Length;
+            pdf.Append($"xref\n0 {objects.Length + 1}\n0000000000 65535 f \n");
+            foreach (int offset in offsets)
+                pdf.Append($"{offset:D10} 00000 n \n");
+            pdf.Append($"trailer\n<< /Size {objects.Length + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
+            return Encoding.ASCII.GetBytes(pdf.ToString());
+        }
+    }
+}
