@@ -1,0 +1,83 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using GmailBackupTool.Common.Models;
+using GmailBackupTool.Core.Export;
+using GmailBackupTool.Core.Services;
+using GmailBackupTool.Storage;
+using MimeKit;
+using Xunit;
+
+namespace GmailBackupTool.Tests
+{
+    [Collection("Imap")]
+    public class PstExportTests
+    {
+        private readonly DovecotFixture _imap;
+
+        public PstExportTests(DovecotFixture imap) => _imap = imap;
+
+        [Fact]
+        public async Task Pst_StreamedDuringBackup_IsReadByReadpstWithEveryFolderAndMessage()
+        {
+            string user = _imap.CreateUser();
+            var big = new byte[30000];
+            new Random(7).NextBytes(big);
+            TestMail.SeedStandard(_imap, user, big);
+            _imap.Append(user, "Bulk", Enumerable.Range(1, 85).Select(i => TestMail.Text($"Bulk message {i:000}", "Bulk body " + i)).ToArray());
+            string longBody = string.Concat(Enumerable.Repeat("A long body line that fills more than one data block. ", 400));
+            _imap.Append(user, "INBOX", TestMail.Text("Large message", longBody));
+
+            string destination = TempDir.Create("pst");
+            var db = new DatabaseService(Path.Combine(destination, "test.db"));
+            var storage = new StorageService(destination, false, false, null);
+            var exportOptions = new ExportOptions
+            {
+                AccountEmail = user,
+                OutputFolder = destination,
+                ExportSessionFolder = ExportMailboxLayout.CreateExportSessionFolderName()
+            };
+            Assert.True(HybridExportPolicy.UsesStreamingPipeline(ExportFormat.PST));
+            var streaming = new StreamingMailboxExporter(storage, db, ExportFormat.PST, exportOptions, null, default);
+            var backup = await new BackupService(db, storage).RunAsync(
+                TestMail.Options(user, destination, _imap, ExportFormat.PST), DovecotFixture.Password, null, default, null, streaming.TryEnqueue);
+            Assert.True(backup.IsSuccess, backup.ErrorMessage);
+            var export = await streaming.CompleteAsync(user, backup.Value.EmailsProcessed);
+            streaming.Dispose();
+            Assert.True(export.IsSuccess, export.ErrorMessage);
+
+            string pst = Path.Combine(destination, user, exportOptions.ExportSessionFolder, "Mailbox.pst");
+            string output = TempDir.Create("readpst");
+            using (var process = Process.Start(new ProcessStartInfo("readpst", $"-e -o \"{output}\" \"{pst}\"")
+                   { RedirectStandardOutput = true, RedirectStandardError = true }))
+            {
+                string log = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
+                process.WaitForExit();
+                Assert.True(process.ExitCode == 0, log);
+            }
+
+            var messages = Directory.GetFiles(output, "*.eml", SearchOption.AllDirectories)
+                .Select(f => (Folder: Path.GetFileName(Path.GetDirectoryName(f)), Message: MimeMessage.Load(f)))
+                .ToList();
+            Assert.Equal(backup.Value.EmailsProcessed, messages.Count);
+            Assert.Equal(85, messages.Count(m => m.Folder == "Bulk"));
+            Assert.Contains(messages, m => m.Folder == "INBOX");
+            Assert.Contains(messages, m => m.Folder.EndsWith("Alpha"));
+
+            var withAttachment = messages.Single(m => m.Message.Subject == "With attachment").Message;
+            Assert.Equal("alice@example.test", withAttachment.From.Mailboxes.Single().Address);
+            Assert.Contains("See the attached file.", withAttachment.TextBody);
+            var attachment = (MimePart)withAttachment.Attachments.Single();
+            Assert.Equal("report.pdf", attachment.FileName);
+            using (var data = new MemoryStream())
+            {
+                attachment.Content.DecodeTo(data);
+                Assert.Equal(big, data.ToArray());
+            }
+            Assert.Contains("A long body line", messages.Single(m => m.Message.Subject == "Large message").Message.TextBody);
+            Assert.Contains("<b>news</b>", messages.Single(m => m.Message.Subject == "HTML news").Message.HtmlBody);
+        }
+    }
+}
