@@ -48,8 +48,9 @@ namespace GmailBackupTool.Common.Helpers
         {
             string baseUrl = Environment.GetEnvironmentVariable(variable);
             if (string.IsNullOrWhiteSpace(baseUrl)) return url;
-            var original = new Uri(url);
-            return baseUrl.TrimEnd('/') + original.PathAndQuery;
+            int hostStart = url.IndexOf("://", StringComparison.Ordinal) + 3;
+            int pathStart = url.IndexOf('/', hostStart);
+            return baseUrl.TrimEnd('/') + (pathStart < 0 ? string.Empty : url.Substring(pathStart));
         }
     }
 }

@@ -19,11 +19,11 @@ namespace GmailBackupTool.Core.GoogleApis
         // Reused across requests; exhausting sockets by creating a new HttpClient per call causes port exhaustion.
         private static readonly HttpClient Http = new HttpClient { Timeout = TimeSpan.FromSeconds(60) };
 
-        private const string CalendarListEndpoint =
-            "https://www.googleapis.com/calendar/v3/users/me/calendarList";
+        private static string CalendarListEndpoint =>
+            ServiceEndpoints.Google("https://www.googleapis.com/calendar/v3/users/me/calendarList");
 
-        private const string EventsEndpoint =
-            "https://www.googleapis.com/calendar/v3/calendars/{0}/events";
+        private static string EventsEndpoint =>
+            ServiceEndpoints.Google("https://www.googleapis.com/calendar/v3/calendars/{0}/events");
 
         public async Task<Result<List<CalendarBackupItemSummary>>> GetBackupItemsAsync(
             string accessToken,

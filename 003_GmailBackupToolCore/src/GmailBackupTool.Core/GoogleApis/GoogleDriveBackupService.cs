@@ -16,8 +16,8 @@ namespace GmailBackupTool.Core.GoogleApis
     public class GoogleDriveBackupService
     {
         private static readonly HttpClient Http = new HttpClient { Timeout = TimeSpan.FromMinutes(10) };
-        private const string FilesEndpoint = "https://www.googleapis.com/drive/v3/files";
-        private const string SharedDrivesEndpoint = "https://www.googleapis.com/drive/v3/drives";
+        private static string FilesEndpoint => ServiceEndpoints.Google("https://www.googleapis.com/drive/v3/files");
+        private static string SharedDrivesEndpoint => ServiceEndpoints.Google("https://www.googleapis.com/drive/v3/drives");
         private const string FolderMime = "application/vnd.google-apps.folder";
         private const string DocsMime = "application/vnd.google-apps.document";
         private const string SheetsMime = "application/vnd.google-apps.spreadsheet";

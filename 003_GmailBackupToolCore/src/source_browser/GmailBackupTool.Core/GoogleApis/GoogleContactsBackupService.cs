@@ -17,9 +17,9 @@ namespace GmailBackupTool.Core.GoogleApis
 {
     public class GoogleContactsBackupService
     {
-        private const string ConnectionsEndpoint = "https://people.googleapis.com/v1/people/me/connections";
-        private const string OtherContactsEndpoint = "https://people.googleapis.com/v1/otherContacts";
-        private const string ContactGroupsEndpoint = "https://people.googleapis.com/v1/contactGroups";
+        private static string ConnectionsEndpoint => ServiceEndpoints.Google("https://people.googleapis.com/v1/people/me/connections");
+        private static string OtherContactsEndpoint => ServiceEndpoints.Google("https://people.googleapis.com/v1/otherContacts");
+        private static string ContactGroupsEndpoint => ServiceEndpoints.Google("https://people.googleapis.com/v1/contactGroups");
         private const string DefaultPersonFields = "names,emailAddresses,phoneNumbers,addresses,organizations,birthdays,biographies";
         private const string ContactItemFields = "names,emailAddresses,phoneNumbers,metadata,memberships";
         private static readonly HttpClient Http = new HttpClient
