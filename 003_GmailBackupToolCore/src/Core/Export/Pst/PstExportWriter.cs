@@ -297,30 +297,8 @@ namespace GmailBackupTool.Core.Export.Pst
         private void WriteFolder(Folder folder)
         {
             uint index = folder.Nid >> 5;
-            var props = new Dictionary<uint, PstValue>
-            {
-                [TagDisplayName] = PstValue.Str(folder.Name),
-                [TagContentCount] = PstValue.Int(folder.Rows.Count),
-                [TagContentUnread] = PstValue.Int(0),
-                [TagSubfolders] = PstValue.Bool(folder.Children.Count > 0)
-            };
-            if (folder.ContainerClass != null)
-                props[TagContainerClass] = PstValue.Str(folder.ContainerClass);
-            _ndb.AddNode(folder.Nid, folder.ParentNid, PC(props, out var pcSub), pcSub);
-
-            var hierarchyRows = folder.Children.Select(c =>
-            {
-                var row = new Dictionary<uint, PstValue>
-                {
-                    [TagDisplayName] = PstValue.Str(c.Name),
-                    [TagContentCount] = PstValue.Int(c.Rows.Count),
-                    [TagContentUnread] = PstValue.Int(0),
-                    [TagSubfolders] = PstValue.Bool(c.Children.Count > 0)
-                };
-                if (c.ContainerClass != null)
-                    row[TagContainerClass] = PstValue.Str(c.ContainerClass);
-                return (c.Nid, (IDictionary<uint, PstValue>)row);
-            }).ToList();
+            _ndb.AddNode(folder.Nid, folder.ParentNid, PC(FolderProperties(folder), out var pcSub), pcSub);
+            var hierarchyRows = folder.Children.Select(c => (c.Nid, FolderProperties(c))).ToList();
             _ndb.AddNode(Nid(TypeHierarchy, index), 0, TC(HierarchyColumns, hierarchyRows, out var hSub), hSub);
             _ndb.AddNode(Nid(TypeContents, index), 0, TC(ContentsColumns, folder.Rows, out var cSub), cSub);
             _ndb.AddNode(Nid(TypeAssocContents, index), 0, TC(AssocColumns, new List<(uint, IDictionary<uint, PstValue>)>(), out var aSub), aSub);
@@ -330,6 +308,21 @@ namespace GmailBackupTool.Core.Export.Pst
         }
 
         // ── Helpers ─────────────────────────────────────────────────────────
+
+        /// <summary>A folder's properties: its PC, and its row in the parent's hierarchy table.</summary>
+        private static IDictionary<uint, PstValue> FolderProperties(Folder folder)
+        {
+            var props = new Dictionary<uint, PstValue>
+            {
+                [TagDisplayName] = PstValue.Str(folder.Name),
+                [TagContentCount] = PstValue.Int(folder.Rows.Count),
+                [TagContentUnread] = PstValue.Int(0),
+                [TagSubfolders] = PstValue.Bool(folder.Children.Count > 0)
+            };
+            if (folder.ContainerClass != null)
+                props[TagContainerClass] = PstValue.Str(folder.ContainerClass);
+            return props;
+        }
 
         private static List<byte[]> PC(IDictionary<uint, PstValue> props, out List<PstSubnode> subnodes)
         {
