@@ -50,7 +50,8 @@ namespace GmailBackupTool.Tests
 
             string pst = Path.Combine(destination, user, exportOptions.ExportSessionFolder, "Mailbox.pst");
             string output = TempDir.Create("readpst");
-            using (var process = Process.Start(new ProcessStartInfo("readpst", $"-e -o \"{output}\" \"{pst}\"")
+            // One job: readpst's parallel jobs share the file offset and skip items at random.
+            using (var process = Process.Start(new ProcessStartInfo("readpst", $"-j 1 -e -o \"{output}\" \"{pst}\"")
                    { RedirectStandardOutput = true, RedirectStandardError = true }))
             {
                 string log = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
