@@ -19,14 +19,14 @@ namespace GoogleStandIn
         /// <summary>Items per page of every list, small so that clients cross page boundaries.</summary>
         public const int PageSize = 2;
 
-        private int _peopleFailures;
+        private int _peopleFailuresToServe;
 
         private bool ServeApi(HttpListenerContext ctx, string path)
         {
             var q = ctx.Request.QueryString;
             if (path.StartsWith("/drive/v3/") || path.StartsWith("/calendar/v3/") || path.StartsWith("/v1/"))
             {
-                if (path.StartsWith("/v1/") && Interlocked.Increment(ref _peopleFailures) <= PeopleFailuresToServe)
+                if (path.StartsWith("/v1/") && Interlocked.Decrement(ref _peopleFailuresToServe) >= 0)
                 {
                     WriteJson(ctx, 503, Error(503, "The service is currently unavailable."));
                     return true;

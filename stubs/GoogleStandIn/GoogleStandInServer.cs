@@ -9,6 +9,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -30,7 +31,11 @@ namespace GoogleStandIn
         public bool RefuseAuthorization { get; set; }
 
         /// <summary>How many of the next People API requests get 503 (to try the client's retry).</summary>
-        public int PeopleFailuresToServe { get; set; }
+        public int PeopleFailuresToServe
+        {
+            get => Math.Max(0, Volatile.Read(ref _peopleFailuresToServe));
+            set => Volatile.Write(ref _peopleFailuresToServe, value);
+        }
 
         public int Port { get; }
         public string BaseUrl => $"http://127.0.0.1:{Port}";

@@ -166,6 +166,7 @@ namespace GmailBackupTool.Tests
             {
                 var items = await new GoogleContactsBackupService().GetBackupItemsAsync(token);
                 Assert.True(items.IsSuccess, items.ErrorMessage);
+                Assert.Equal(0, _google.Server.PeopleFailuresToServe);
             }
             finally
             {
