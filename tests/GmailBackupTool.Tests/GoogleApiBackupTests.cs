@@ -70,7 +70,7 @@ namespace GmailBackupTool.Tests
             Assert.True(items.IsSuccess, items.ErrorMessage);
             Assert.Equal(3, items.Value.Single(i => i.Id == "contacts").Count);
             Assert.Equal(1, items.Value.Single(i => i.Id == "other").Count);
-            Assert.Equal("Friends", items.Value.Single(i => i.Id == "group:contactGroups/friends1").DisplayName);
+            Assert.Equal(new[] { "Family", "Friends", "Work" }, items.Value.Where(i => i.IsUserLabel).Select(i => i.DisplayName).OrderBy(n => n));
 
             string vcfDest = TempDir.Create("vcf");
             var vcf = await service.RunAsync(token, new ContactBackupOptions
@@ -83,6 +83,7 @@ namespace GmailBackupTool.Tests
             Assert.Equal(4, card.Split("BEGIN:VCARD").Length - 1);
             foreach (string expected in new[] { "Ada Lovelace", "ada@example.test", "+44 20 7946 0001", "Grace Hopper", "katherine@example.test" })
                 Assert.Single(card.Split('\n'), l => l.Contains(expected) && (l.StartsWith("FN") || l.StartsWith("EMAIL") || l.StartsWith("TEL")));
+            Assert.Equal("ORG:Navy\\; Reserve\\, Bureau;Computing", Assert.Single(card.Split('\n').Select(l => l.TrimEnd('\r')), l => l.StartsWith("ORG")));
 
             string csvDest = TempDir.Create("csv");
             var csv = await service.RunAsync(token, new ContactBackupOptions { AccountEmail = _google.Email, DestinationPath = csvDest, ExportFormat = "CSV" });
@@ -97,10 +98,10 @@ namespace GmailBackupTool.Tests
             var group = await service.RunAsync(token, new ContactBackupOptions
             {
                 AccountEmail = _google.Email, DestinationPath = groupDest,
-                SelectedContactItemIds = new List<string> { "group:contactGroups/friends1" }
+                SelectedContactItemIds = new List<string> { "group:contactGroups/work3" }
             });
             Assert.Equal(1, group.Value);
-            Assert.Contains("Alan Turing", File.ReadAllText(Directory.GetFiles(groupDest, "contacts.vcf", SearchOption.AllDirectories).Single()));
+            Assert.Contains("Grace Hopper", File.ReadAllText(Directory.GetFiles(groupDest, "contacts.vcf", SearchOption.AllDirectories).Single()));
         }
 
         [Fact]
@@ -120,7 +121,7 @@ namespace GmailBackupTool.Tests
                 AccountEmail = _google.Email, DestinationPath = icsDest, ExportFormat = "ICS", SelectedCalendarIds = ids
             });
             Assert.True(ics.IsSuccess, ics.ErrorMessage);
-            Assert.Equal(5, ics.Value);
+            Assert.Equal(6, ics.Value);
             var icsFiles = Directory.GetFiles(icsDest, "*.ics", SearchOption.AllDirectories);
             Assert.Equal(3, icsFiles.Length);
             string owner = File.ReadAllText(icsFiles.Single(f => File.ReadAllText(f).Contains("Design review")));
@@ -135,7 +136,7 @@ namespace GmailBackupTool.Tests
             {
                 AccountEmail = _google.Email, DestinationPath = csvDest, ExportFormat = "CSV", SelectedCalendarIds = ids
             });
-            Assert.Equal(5, csv.Value);
+            Assert.Equal(6, csv.Value);
             string allCsv = string.Concat(Directory.GetFiles(csvDest, "*.csv", SearchOption.AllDirectories).Select(File.ReadAllText));
             foreach (string summary in new[] { "Design review", "Offsite", "Retro", "Standup", "Independence Day" })
                 Assert.Contains(summary, allCsv);
@@ -146,9 +147,10 @@ namespace GmailBackupTool.Tests
                 AccountEmail = _google.Email, DestinationPath = rangeDest, ExportFormat = "ICS", SelectedCalendarIds = ids,
                 UseDateRange = true, DateFrom = new DateTime(2024, 3, 1, 0, 0, 0, DateTimeKind.Utc), DateTo = new DateTime(2024, 3, 31, 0, 0, 0, DateTimeKind.Utc)
             });
-            Assert.Equal(2, range.Value);
+            Assert.Equal(3, range.Value);
             string rangeIcs = string.Concat(Directory.GetFiles(rangeDest, "*.ics", SearchOption.AllDirectories).Select(File.ReadAllText));
             Assert.Contains("Design review", rangeIcs);
+            Assert.Contains("Month close", rangeIcs);
             Assert.DoesNotContain("Retro", rangeIcs);
         }
 

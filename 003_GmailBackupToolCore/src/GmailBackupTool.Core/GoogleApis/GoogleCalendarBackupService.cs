@@ -307,7 +307,7 @@ namespace GmailBackupTool.Core.GoogleApis
                     if (options.DateFrom.HasValue)
                         url += "&timeMin=" + Uri.EscapeDataString(options.DateFrom.Value.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture));
                     if (options.DateTo.HasValue)
-                        url += "&timeMax=" + Uri.EscapeDataString(options.DateTo.Value.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture));
+                        url += "&timeMax=" + Uri.EscapeDataString(options.DateTo.Value.Date.AddDays(1).ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture));
                 }
 
                 if (!string.IsNullOrEmpty(pageToken))

@@ -293,12 +293,28 @@ namespace GmailBackupTool.Core.GoogleApis
         private static async Task<Result<JArray>> FetchContactGroupsAsync(string accessToken, CancellationToken token)
         {
             const string fields = "name,memberCount,groupType";
-            string url = ContactGroupsEndpoint + "?pageSize=1000&groupFields=" + Uri.EscapeDataString(fields);
-            Result<JObject> pageResult = await GetJsonObjectAsync(url, accessToken, "contact labels", token).ConfigureAwait(false);
-            if (pageResult.IsFailure)
-                return Result<JArray>.Fail(pageResult.ErrorMessage);
+            JArray all = new JArray();
+            string pageToken = null;
 
-            return Result<JArray>.Ok(pageResult.Value["contactGroups"] as JArray ?? new JArray());
+            do
+            {
+                string url = ContactGroupsEndpoint + "?pageSize=1000&groupFields=" + Uri.EscapeDataString(fields);
+                if (!string.IsNullOrEmpty(pageToken))
+                    url += "&pageToken=" + Uri.EscapeDataString(pageToken);
+
+                Result<JObject> pageResult = await GetJsonObjectAsync(url, accessToken, "contact labels", token).ConfigureAwait(false);
+                if (pageResult.IsFailure)
+                    return Result<JArray>.Fail(pageResult.ErrorMessage);
+                JObject page = pageResult.Value;
+
+                JArray groups = page["contactGroups"] as JArray;
+                if (groups != null)
+                    foreach (JToken g in groups) all.Add(g);
+
+                pageToken = page["nextPageToken"]?.Value<string>();
+            } while (!string.IsNullOrEmpty(pageToken));
+
+            return Result<JArray>.Ok(all);
         }
 
         private static async Task<Result<JObject>> GetJsonObjectAsync(string url, string accessToken, string serviceName, CancellationToken token)
@@ -520,7 +536,9 @@ namespace GmailBackupTool.Core.GoogleApis
 
                 foreach (JObject o in ArrayObjects(c, "organizations"))
                 {
-                    AppendVcfText(sb, "ORG", JoinVcfComponents(o["name"]?.Value<string>(), o["department"]?.Value<string>()));
+                    string org = JoinVcfComponents(o["name"]?.Value<string>(), o["department"]?.Value<string>());
+                    if (!string.IsNullOrWhiteSpace(org.Replace(";", string.Empty)))
+                        AppendFoldedLine(sb, "ORG:" + org);
                     AppendVcfText(sb, "TITLE", o["title"]?.Value<string>());
                 }
 
