@@ -188,7 +188,7 @@ namespace GmailBackupTool.Tests
             var folders = await ImapClientWrapper.GetFoldersWithCountsAsync("127.0.0.1", _imap.Port, false, user, DovecotFixture.Password);
 
             Assert.True(folders.IsSuccess, folders.ErrorMessage);
-            Assert.Equal(5, folders.Value.Single(f => f.FullPath == "INBOX").EmailCount);
+            Assert.Equal(6, folders.Value.Single(f => f.FullPath == "INBOX").EmailCount);
             Assert.Equal(2, folders.Value.Single(f => f.DisplayName.EndsWith("Alpha")).EmailCount);
         }
     }

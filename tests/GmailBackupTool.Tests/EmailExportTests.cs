@@ -68,7 +68,7 @@ namespace GmailBackupTool.Tests
             string session = await BackupAndExportAsync(ExportFormat.EML);
 
             var files = Directory.GetFiles(session, "*.eml", SearchOption.AllDirectories);
-            Assert.Equal(6, files.Length);
+            Assert.Equal(7, files.Length);
             Assert.Equal(2, Directory.GetDirectories(session).Length);
             var messages = files.Select(f => MimeMessage.Load(f)).ToList();
             Assert.Contains(messages, m => m.MessageId == TestMail.SharedMessageId);
@@ -91,7 +91,7 @@ namespace GmailBackupTool.Tests
                 while (!parser.IsEndOfStream)
                     parsed.Add(parser.ParseMessage());
             }
-            Assert.Equal(6, parsed.Count);
+            Assert.Equal(7, parsed.Count);
             Assert.Contains(">From the start of a line.", File.ReadAllText(inbox));
             Assert.Contains("From the start of a line.", parsed.Single(m => m.Subject == "Plain hello").TextBody);
         }
@@ -101,11 +101,13 @@ namespace GmailBackupTool.Tests
         {
             string session = await BackupAndExportAsync(ExportFormat.HTML);
 
-            Assert.Equal(6, Directory.GetFiles(session, "*.html", SearchOption.AllDirectories).Length);
+            Assert.Equal(7, Directory.GetFiles(session, "*.html", SearchOption.AllDirectories).Length);
             string html = File.ReadAllText(Path.Combine(session, "INBOX", "HTML news.html"));
             Assert.Contains("<b>news</b>", html);
             Assert.Contains("data:image/png;base64," + Convert.ToBase64String(TestMail.Png), html);
             Assert.DoesNotContain("cid:", html);
+            Assert.Contains("download='Minutes week 9.eml' href='data:message/rfc822;base64," + Convert.ToBase64String(TestMail.ForwardedEml) + "'",
+                File.ReadAllText(Path.Combine(session, "INBOX", "Forwarded minutes.html")));
         }
 
         [Fact]
@@ -113,7 +115,7 @@ namespace GmailBackupTool.Tests
         {
             string session = await BackupAndExportAsync(ExportFormat.MSG);
 
-            Assert.Equal(6, Directory.GetFiles(session, "*.msg", SearchOption.AllDirectories).Length);
+            Assert.Equal(7, Directory.GetFiles(session, "*.msg", SearchOption.AllDirectories).Length);
             using var msg = new MsgReader.Outlook.Storage.Message(Path.Combine(session, "INBOX", "With attachment.msg"));
             Assert.Equal("With attachment", msg.Subject);
             Assert.Equal("alice@example.test", msg.Sender.Email);
@@ -121,6 +123,11 @@ namespace GmailBackupTool.Tests
             Assert.Contains(msg.Recipients, r => r.Email == "carol@example.test");
             var attachment = Assert.Single(msg.Attachments.OfType<MsgReader.Outlook.Storage.Attachment>());
             Assert.Equal("report.pdf", attachment.FileName);
+
+            using var forward = new MsgReader.Outlook.Storage.Message(Path.Combine(session, "INBOX", "Forwarded minutes.msg"));
+            var eml = Assert.Single(forward.Attachments.OfType<MsgReader.Outlook.Storage.Attachment>());
+            Assert.Equal("Minutes week 9.eml", eml.FileName);
+            Assert.Equal(TestMail.ForwardedEml, eml.Data);
         }
 
         [Fact]
@@ -128,7 +135,7 @@ namespace GmailBackupTool.Tests
         {
             string perEmail = await BackupAndExportAsync(ExportFormat.PDF);
             Assert.Empty(Directory.GetFiles(perEmail, "*.html", SearchOption.AllDirectories));
-            Assert.Equal(6, Directory.GetFiles(perEmail, "*.pdf", SearchOption.AllDirectories).Length);
+            Assert.Equal(7, Directory.GetFiles(perEmail, "*.pdf", SearchOption.AllDirectories).Length);
             string withAttachment = Path.Combine(perEmail, "INBOX", "With attachment.pdf");
             string text = PdfToText(withAttachment);
             Assert.Contains("With attachment", text);
@@ -136,6 +143,9 @@ namespace GmailBackupTool.Tests
             Assert.Contains("Attached PDF page text", text);
             Assert.Contains(ExportWatermark.Text, System.Text.RegularExpressions.Regex.Replace(text, @"\s", ""));
             Assert.Contains("Hello in plain text.", PdfToText(Path.Combine(perEmail, "INBOX", "Plain hello.pdf")));
+            string detached = TempDir.Create("pdfdetach");
+            Run("pdfdetach", $"-saveall -o \"{detached}\" \"{Path.Combine(perEmail, "INBOX", "Forwarded minutes.pdf")}\"");
+            Assert.Equal(TestMail.ForwardedEml, File.ReadAllBytes(Path.Combine(detached, "Minutes week 9.eml")));
 
             string perFolder = await BackupAndExportAsync(ExportFormat.PDF, ExportLayoutMode.OneFilePerFolder);
             var merged = Directory.GetFiles(perFolder, "*.pdf", SearchOption.AllDirectories);
@@ -146,9 +156,11 @@ namespace GmailBackupTool.Tests
             Assert.Contains("Attached PDF page text", inbox);
         }
 
-        private static string PdfToText(string path)
+        private static string PdfToText(string path) => Run("pdftotext", $"-raw \"{path}\" -");
+
+        private static string Run(string program, string arguments)
         {
-            using var process = Process.Start(new ProcessStartInfo("pdftotext", $"-raw \"{path}\" -") { RedirectStandardOutput = true });
+            using var process = Process.Start(new ProcessStartInfo(program, arguments) { RedirectStandardOutput = true });
             string text = process.StandardOutput.ReadToEnd();
             process.WaitForExit();
             Assert.Equal(0, process.ExitCode);

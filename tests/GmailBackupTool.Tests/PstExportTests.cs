@@ -72,13 +72,20 @@ namespace GmailBackupTool.Tests
             Assert.Contains("See the attached file.", withAttachment.TextBody);
             var attachment = (MimePart)withAttachment.Attachments.Single();
             Assert.Equal("report.pdf", attachment.FileName);
-            using (var data = new MemoryStream())
-            {
-                attachment.Content.DecodeTo(data);
-                Assert.Equal(big, data.ToArray());
-            }
+            Assert.Equal(big, Decoded(attachment));
+            var eml = (MimePart)Assert.Single(messages.Single(m => m.Message.Subject == "Forwarded minutes").Message.Attachments);
+            Assert.Equal("Minutes week 9.eml", eml.FileName);
+            Assert.Equal("message/rfc822", eml.ContentType.MimeType);
+            Assert.Equal(TestMail.ForwardedEml, Decoded(eml));
             Assert.Contains("A long body line", messages.Single(m => m.Message.Subject == "Large message").Message.TextBody);
             Assert.Contains("<b>news</b>", messages.Single(m => m.Message.Subject == "HTML news").Message.HtmlBody);
+        }
+
+        private static byte[] Decoded(MimePart part)
+        {
+            using var data = new MemoryStream();
+            part.Content.DecodeTo(data);
+            return data.ToArray();
         }
     }
 }

@@ -48,13 +48,33 @@ namespace GmailBackupTool.Tests
             return message;
         }
 
+        /// <summary>A message that carries another email as an attachment (message/rfc822), as clients forward "as attachment".</summary>
+        public static MimeMessage Forward(string subject, string body, byte[] eml)
+        {
+            var message = Text(subject, string.Empty);
+            var builder = new BodyBuilder { TextBody = body };
+            builder.Attachments.Add(new MessagePart
+            {
+                Message = MimeMessage.Load(new MemoryStream(eml)),
+                ContentDisposition = new ContentDisposition(ContentDisposition.Attachment)
+            });
+            message.Body = builder.ToMessageBody();
+            return message;
+        }
+
+        /// <summary>The bytes of the email that the seeded mailbox forwards; its attachment name comes from the subject.</summary>
+        public static readonly byte[] ForwardedEml = System.Text.Encoding.ASCII.GetBytes(
+            "From: Dana Forwarder <dana@example.test>\r\nTo: alice@example.test\r\nSubject: Minutes week 9\r\n" +
+            "Message-ID: <minutes-9@example.test>\r\nDate: Mon, 26 Feb 2024 09:00:00 +0000\r\nMIME-Version: 1.0\r\n" +
+            "Content-Type: text/plain; charset=us-ascii\r\n\r\nThe minutes of week 9.\r\n");
+
         /// <summary>A 1x1 PNG.</summary>
         public static readonly byte[] Png = Convert.FromBase64String(
             "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8BQDwAEhQGAhKmMIQAAAABJRU5ErkJggg==");
 
         /// <summary>
         /// Seeds the standard mailbox: INBOX with plain-text, HTML (inline image), attachment and
-        /// no-Message-ID messages; a nested folder; one message standing in two folders.
+        /// no-Message-ID and forwarded messages; a nested folder; one message standing in two folders.
         /// Returns every seeded message by folder.
         /// </summary>
         public static Dictionary<string, MimeMessage[]> SeedStandard(DovecotFixture imap, string user, byte[] attachment = null)
@@ -70,6 +90,7 @@ namespace GmailBackupTool.Tests
                     WithAttachment("With attachment", "See the attached file.", "report.pdf",
                         attachment ?? System.Text.Encoding.ASCII.GetBytes("not really a pdf"), "application/pdf"),
                     noId,
+                    Forward("Forwarded minutes", "Minutes attached.", ForwardedEml),
                     Text("Shared note", "Filed in two folders.", SharedMessageId)
                 },
                 ["Projects/Alpha"] = new[]

@@ -11,16 +11,35 @@ namespace GmailBackupTool.Core.Export
     /// <summary>Attachments and inline parts of a message, for the exports that embed them.</summary>
     public static class EmailAttachmentHelper
     {
-        /// <summary>The message's attachments and inline (Content-ID) parts, excluding its text bodies.</summary>
+        /// <summary>The message's attachments and inline (Content-ID) parts, excluding its text bodies; attached emails as .eml parts.</summary>
         public static List<MimePart> CollectParts(MimeMessage message)
         {
             if (message == null)
                 return new List<MimePart>();
 
             return message.BodyParts
-                .OfType<MimePart>()
-                .Where(p => p.IsAttachment || (!string.IsNullOrEmpty(p.ContentId) && !(p is TextPart)))
+                .Select(p => p is MessagePart attached ? AsEmlPart(attached) : p as MimePart)
+                .Where(p => p != null && (p.IsAttachment || (!string.IsNullOrEmpty(p.ContentId) && !(p is TextPart))))
                 .ToList();
+        }
+
+        /// <summary>An attached email (message/rfc822) as an attachment whose bytes are the attached message.</summary>
+        private static MimePart AsEmlPart(MessagePart attached)
+        {
+            if (attached.Message == null)
+                return null;
+
+            var data = new MemoryStream();
+            var options = FormatOptions.Default.Clone();
+            options.NewLineFormat = NewLineFormat.Dos;
+            attached.Message.WriteTo(options, data);
+            data.Position = 0;
+            return new MimePart("message", "rfc822")
+            {
+                Content = new MimeContent(data),
+                ContentId = attached.ContentId,
+                FileName = attached.ContentDisposition?.FileName ?? attached.ContentType.Name ?? attached.Message.Subject + ".eml"
+            };
         }
 
         public static IReadOnlyList<EmbeddedEmailAttachment> CollectEmbedded(MimeMessage message)
