@@ -39,7 +39,9 @@ namespace GmailBackupTool.Tests
         [Fact]
         public void Trial_CountsDownFromFirstStart_AndExpires()
         {
-            File.Delete(TrialPath);
+            // On a machine where the program never ran, the Config folder does not exist yet: the trial creates it.
+            if (File.Exists(TrialPath))
+                File.Delete(TrialPath);
             try
             {
                 var service = new LicenseService();
@@ -57,7 +59,8 @@ namespace GmailBackupTool.Tests
             }
             finally
             {
-                File.Delete(TrialPath);
+                if (File.Exists(TrialPath))
+                    File.Delete(TrialPath);
             }
         }
 

@@ -142,8 +142,10 @@ namespace GmailBackupTool.UI.Views
 
         // ── Email setup ──────────────────────────────────────────────────────
 
+        /// <summary>A Google account: a Gmail address, or any address on Gmail's IMAP host (as BackupProgressView decides).</summary>
         private bool IsGmail => TbEmail.Text.Trim().EndsWith("@gmail.com", StringComparison.OrdinalIgnoreCase)
-                                || TbEmail.Text.Trim().EndsWith("@googlemail.com", StringComparison.OrdinalIgnoreCase);
+                                || TbEmail.Text.Trim().EndsWith("@googlemail.com", StringComparison.OrdinalIgnoreCase)
+                                || TbHost.Text.IndexOf("gmail.com", StringComparison.OrdinalIgnoreCase) >= 0;
 
         private void TbEmail_TextChanged(object sender, TextChangedEventArgs e)
         {
@@ -155,6 +157,14 @@ namespace GmailBackupTool.UI.Views
                 TbPort.Text = provider.Port.ToString();
                 CbSsl.IsChecked = provider.UseSsl;
             }
+            ShowSignInForGoogleAccounts();
+        }
+
+        private void TbHost_TextChanged(object sender, TextChangedEventArgs e) => ShowSignInForGoogleAccounts();
+
+        private void ShowSignInForGoogleAccounts()
+        {
+            string email = TbEmail.Text.Trim();
             TbProviderHint.Text = IsGmail
                 ? "Gmail accounts sign in with Google."
                 : string.Join("\n", new[] { ProviderAutoDetect.GetAppPasswordHint(email), ProviderAutoDetect.GetEnableImapHint(email) }
@@ -202,7 +212,16 @@ namespace GmailBackupTool.UI.Views
             try
             {
                 using (var db = new DatabaseService())
+                {
+                    var existing = await db.GetAccountByIdAsync(email).ConfigureAwait(true);
+                    if (existing != null)
+                    {
+                        account.CreatedAt = existing.CreatedAt;
+                        account.LastBackupAt = existing.LastBackupAt;
+                        account.TotalBacked = existing.TotalBacked;
+                    }
                     await db.SaveAccountAsync(account).ConfigureAwait(true);
+                }
                 if (!IsGmail && !string.IsNullOrEmpty(PbPassword.Password))
                 {
                     var saved = CredentialStore.SavePassword(email, PbPassword.Password);
@@ -341,7 +360,8 @@ namespace GmailBackupTool.UI.Views
                 SkipDuplicates = CbSkipDuplicates.IsChecked == true,
                 SelectedFolderNames = _folders.Where(f => f.IsChecked).Select(f => f.FullPath).ToList(),
                 FolderEmailCounts = _folders.ToDictionary(f => f.FullPath, f => f.EmailCount),
-                FolderDisplayNames = _folders.ToDictionary(f => f.FullPath, f => f.Name),
+                FolderDisplayNames = _folders.ToDictionary(f => f.FullPath, f =>
+                    _folders.Count(o => string.Equals(o.Name, f.Name, StringComparison.OrdinalIgnoreCase)) > 1 ? f.FullPath : f.Name),
                 UseDateRange = CbDateRange.IsChecked == true,
                 DateFrom = DpFrom.SelectedDate,
                 DateTo = DpTo.SelectedDate

@@ -79,6 +79,7 @@ public partial class MainWindow : Window
         Loaded -= OnMainWindowLoaded;
         var licenseService = new LicenseService();
         await licenseService.LoadLocalLicenseAsync().ConfigureAwait(true);
+        licenseService.IsTrialAllowed(); // the trial counts from the first start (writes trial.dat once)
         CommercialModePolicy.Configure(
             AppSettingsService.Instance.Current.DisableLicenseModeForTesting || licenseService.IsActivated);
     }

@@ -106,6 +106,9 @@ namespace GmailBackupTool.UI.Services
                 case BackupServiceType.Drive:
                     settings.DriveLastBackupDestinationPath = path;
                     break;
+                default:
+                    settings.LastBackupDestinationPath = path;
+                    break;
             }
         }
     }
