@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using GmailBackupTool.Common.Models;
 using GmailBackupTool.Core.Export;
 using GmailBackupTool.Core.Services;
+using GmailBackupTool.IMAP;
 using GmailBackupTool.Storage;
 using MimeKit;
 using Xunit;
@@ -29,6 +30,8 @@ namespace GmailBackupTool.Tests
             _imap.Append(user, "Bulk", Enumerable.Range(1, 85).Select(i => TestMail.Text($"Bulk message {i:000}", "Bulk body " + i)).ToArray());
             string longBody = string.Concat(Enumerable.Repeat("A long body line that fills more than one data block. ", 400));
             _imap.Append(user, "INBOX", TestMail.Text("Large message", longBody));
+            _imap.Append(user, "Archive/Alpha", new[] { TestMail.Text("Alpha report", "Archived alpha status.") });
+            var folders = (await ImapClientWrapper.GetFoldersWithCountsAsync("127.0.0.1", _imap.Port, false, user, DovecotFixture.Password)).Value;
 
             string destination = TempDir.Create("pst");
             var db = new DatabaseService(Path.Combine(destination, "test.db"));
@@ -37,7 +40,10 @@ namespace GmailBackupTool.Tests
             {
                 AccountEmail = user,
                 OutputFolder = destination,
-                ExportSessionFolder = ExportMailboxLayout.CreateExportSessionFolderName()
+                ExportSessionFolder = ExportMailboxLayout.CreateExportSessionFolderName(),
+                // As HomeView hands them: the folder's name, or its full path where two folders share a name.
+                FolderDisplayNames = folders.ToDictionary(f => f.FullPath,
+                    f => folders.Count(o => o.DisplayName == f.DisplayName) > 1 ? f.FullPath : f.DisplayName)
             };
             Assert.True(HybridExportPolicy.UsesStreamingPipeline(ExportFormat.PST));
             var streaming = new StreamingMailboxExporter(storage, db, ExportFormat.PST, exportOptions, null, default);
@@ -50,8 +56,8 @@ namespace GmailBackupTool.Tests
 
             string pst = Path.Combine(destination, user, exportOptions.ExportSessionFolder, "Mailbox.pst");
             string output = TempDir.Create("readpst");
-            // One job: readpst's parallel jobs share the file offset and skip items at random.
-            using (var process = Process.Start(new ProcessStartInfo("readpst", $"-j 1 -e -o \"{output}\" \"{pst}\"")
+            // No parallel jobs (-j 0): readpst's forked jobs share the file offset and skip items at random.
+            using (var process = Process.Start(new ProcessStartInfo("readpst", $"-j 0 -e -o \"{output}\" \"{pst}\"")
                    { RedirectStandardOutput = true, RedirectStandardError = true }))
             {
                 string log = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
@@ -65,7 +71,7 @@ namespace GmailBackupTool.Tests
             Assert.Equal(backup.Value.EmailsProcessed, messages.Count);
             Assert.Equal(85, messages.Count(m => m.Folder == "Bulk"));
             Assert.Contains(messages, m => m.Folder == "INBOX");
-            Assert.Contains(messages, m => m.Folder.EndsWith("Alpha"));
+            Assert.Equal(2, messages.Where(m => m.Message.Subject == "Alpha report").Select(m => m.Folder).Distinct().Count());
 
             var withAttachment = messages.Single(m => m.Message.Subject == "With attachment").Message;
             Assert.Equal("alice@example.test", withAttachment.From.Mailboxes.Single().Address);

@@ -94,7 +94,12 @@ public sealed class StreamingMailboxExporter : IDisposable
             _queue.Add(new SavedEmlEvent
             {
                 FolderFullPath = item.FolderFullPath,
-                FolderDisplayName = item.FolderDisplayName,
+                // The export's own folder names (as the catch-up path below uses them), else the IMAP folder's name.
+                FolderDisplayName = item.FolderFullPath != null && _exportOptions.FolderDisplayNames != null &&
+                                    _exportOptions.FolderDisplayNames.TryGetValue(item.FolderFullPath, out var named) &&
+                                    !string.IsNullOrWhiteSpace(named)
+                    ? named.Trim()
+                    : item.FolderDisplayName,
                 EmlPath = fullPath,
                 Subject = item.Subject
             });
