@@ -95,11 +95,7 @@ public sealed class StreamingMailboxExporter : IDisposable
             {
                 FolderFullPath = item.FolderFullPath,
                 // The export's own folder names (as the catch-up path below uses them), else the IMAP folder's name.
-                FolderDisplayName = item.FolderFullPath != null && _exportOptions.FolderDisplayNames != null &&
-                                    _exportOptions.FolderDisplayNames.TryGetValue(item.FolderFullPath, out var named) &&
-                                    !string.IsNullOrWhiteSpace(named)
-                    ? named.Trim()
-                    : item.FolderDisplayName,
+                FolderDisplayName = GetExportFolderName(item.FolderFullPath, _exportOptions.FolderDisplayNames) ?? item.FolderDisplayName,
                 EmlPath = fullPath,
                 Subject = item.Subject
             });
@@ -421,12 +417,18 @@ public sealed class StreamingMailboxExporter : IDisposable
         string sanitisedFolder,
         Dictionary<string, string>? folderDisplayNames)
     {
-        if (folderDisplayNames != null &&
+        return GetExportFolderName(fullImapPath, folderDisplayNames) ?? sanitisedFolder.Replace('_', ' ');
+    }
+
+    /// <summary>The name the export options give the IMAP folder, or null where they give none.</summary>
+    private static string? GetExportFolderName(string? fullImapPath, Dictionary<string, string>? folderDisplayNames)
+    {
+        if (fullImapPath != null && folderDisplayNames != null &&
             folderDisplayNames.TryGetValue(fullImapPath, out var named) &&
             !string.IsNullOrWhiteSpace(named))
             return named.Trim();
 
-        return sanitisedFolder.Replace('_', ' ');
+        return null;
     }
 
     internal static string? GetRelativePath(string root, string fullPath)

@@ -234,82 +234,49 @@ namespace GmailBackupTool.Core.GoogleApis
             return Result<List<ContactBackupItemSummary>>.Ok(items);
         }
 
-        private static async Task<Result<JArray>> FetchConnectionsAsync(string accessToken, string personFields, CancellationToken token)
+        private static Task<Result<JArray>> FetchConnectionsAsync(string accessToken, string personFields, CancellationToken token)
         {
-            JArray all = new JArray();
-            string pageToken = null;
-
-            do
-            {
-                string url = ConnectionsEndpoint + "?pageSize=1000&personFields=" + Uri.EscapeDataString(personFields);
-                if (!string.IsNullOrEmpty(pageToken))
-                    url += "&pageToken=" + Uri.EscapeDataString(pageToken);
-
-                Result<JObject> pageResult = await GetJsonObjectAsync(url, accessToken, "contacts", token).ConfigureAwait(false);
-                if (pageResult.IsFailure)
-                    return Result<JArray>.Fail(pageResult.ErrorMessage);
-                JObject page = pageResult.Value;
-
-                JArray connections = page["connections"] as JArray;
-                if (connections != null)
-                    foreach (JToken c in connections) all.Add(c);
-
-                pageToken = page["nextPageToken"]?.Value<string>();
-            } while (!string.IsNullOrEmpty(pageToken));
-
-            return Result<JArray>.Ok(all);
+            string url = ConnectionsEndpoint + "?pageSize=1000&personFields=" + Uri.EscapeDataString(personFields);
+            return FetchAllPagesAsync(url, "connections", accessToken, "contacts", token);
         }
 
-        private static async Task<Result<JArray>> FetchOtherContactsAsync(string accessToken, string personFields, CancellationToken token)
+        private static Task<Result<JArray>> FetchOtherContactsAsync(string accessToken, string personFields, CancellationToken token)
         {
-            JArray all = new JArray();
-            string pageToken = null;
             string readMask = BuildOtherContactsReadMask(personFields);
-
-            do
-            {
-                string url = OtherContactsEndpoint +
-                             "?pageSize=1000" +
-                             "&readMask=" + Uri.EscapeDataString(readMask) +
-                             "&sources=READ_SOURCE_TYPE_CONTACT&sources=READ_SOURCE_TYPE_PROFILE";
-                if (!string.IsNullOrEmpty(pageToken))
-                    url += "&pageToken=" + Uri.EscapeDataString(pageToken);
-
-                Result<JObject> pageResult = await GetJsonObjectAsync(url, accessToken, "other contacts", token).ConfigureAwait(false);
-                if (pageResult.IsFailure)
-                    return Result<JArray>.Fail(pageResult.ErrorMessage);
-                JObject page = pageResult.Value;
-
-                JArray otherContacts = page["otherContacts"] as JArray;
-                if (otherContacts != null)
-                    foreach (JToken c in otherContacts) all.Add(c);
-
-                pageToken = page["nextPageToken"]?.Value<string>();
-            } while (!string.IsNullOrEmpty(pageToken));
-
-            return Result<JArray>.Ok(all);
+            string url = OtherContactsEndpoint +
+                         "?pageSize=1000" +
+                         "&readMask=" + Uri.EscapeDataString(readMask) +
+                         "&sources=READ_SOURCE_TYPE_CONTACT&sources=READ_SOURCE_TYPE_PROFILE";
+            return FetchAllPagesAsync(url, "otherContacts", accessToken, "other contacts", token);
         }
 
-        private static async Task<Result<JArray>> FetchContactGroupsAsync(string accessToken, CancellationToken token)
+        private static Task<Result<JArray>> FetchContactGroupsAsync(string accessToken, CancellationToken token)
         {
             const string fields = "name,memberCount,groupType";
+            string url = ContactGroupsEndpoint + "?pageSize=1000&groupFields=" + Uri.EscapeDataString(fields);
+            return FetchAllPagesAsync(url, "contactGroups", accessToken, "contact labels", token);
+        }
+
+        /// <summary>Every item of a paged People API list: the named array of each page, following nextPageToken.</summary>
+        private static async Task<Result<JArray>> FetchAllPagesAsync(string firstPageUrl, string arrayName, string accessToken, string serviceName, CancellationToken token)
+        {
             JArray all = new JArray();
             string pageToken = null;
 
             do
             {
-                string url = ContactGroupsEndpoint + "?pageSize=1000&groupFields=" + Uri.EscapeDataString(fields);
+                string url = firstPageUrl;
                 if (!string.IsNullOrEmpty(pageToken))
                     url += "&pageToken=" + Uri.EscapeDataString(pageToken);
 
-                Result<JObject> pageResult = await GetJsonObjectAsync(url, accessToken, "contact labels", token).ConfigureAwait(false);
+                Result<JObject> pageResult = await GetJsonObjectAsync(url, accessToken, serviceName, token).ConfigureAwait(false);
                 if (pageResult.IsFailure)
                     return Result<JArray>.Fail(pageResult.ErrorMessage);
                 JObject page = pageResult.Value;
 
-                JArray groups = page["contactGroups"] as JArray;
-                if (groups != null)
-                    foreach (JToken g in groups) all.Add(g);
+                JArray items = page[arrayName] as JArray;
+                if (items != null)
+                    foreach (JToken item in items) all.Add(item);
 
                 pageToken = page["nextPageToken"]?.Value<string>();
             } while (!string.IsNullOrEmpty(pageToken));
