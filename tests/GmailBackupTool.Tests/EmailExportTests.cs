@@ -156,6 +156,31 @@ namespace GmailBackupTool.Tests
             Assert.Contains("Attached PDF page text", inbox);
         }
 
+        [Fact]
+        public async Task Pdf_WhenNeitherPdfNorHtmlFallbackCanBeWritten_FailsInsteadOfHanging()
+        {
+            string user = _imap.CreateUser();
+            var subjects = Enumerable.Range(1, 12).Select(i => "Note " + i).ToList();
+            _imap.Append(user, "INBOX", subjects.Select(s => TestMail.Text(s, "Body of " + s)).ToArray());
+            string destination = TempDir.Create("export-blocked");
+            var db = new DatabaseService(Path.Combine(destination, "test.db"));
+            var storage = new StorageService(destination, false, false, null);
+            var backup = await new BackupService(db, storage).RunAsync(
+                TestMail.Options(user, destination, _imap, ExportFormat.PDF), DovecotFixture.Password, null);
+            Assert.True(backup.IsSuccess, backup.ErrorMessage);
+
+            // A folder standing where each PDF and its HTML fallback would go makes both writes fail.
+            foreach (string subject in subjects)
+                foreach (string ext in new[] { ".pdf", ".html" })
+                    Directory.CreateDirectory(Path.Combine(destination, user, "Blocked", "INBOX", subject + ext));
+            using var timeout = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(60));
+            var export = await new ExportEngine(storage, db).ExportAsync(user, ExportFormat.PDF, destination,
+                new ExportOptions { AccountEmail = user, ExportSessionFolder = "Blocked" }, null, timeout.Token);
+
+            Assert.False(export.IsSuccess);
+            Assert.StartsWith("Export failed", export.ErrorMessage);
+        }
+
         private static string PdfToText(string path) => Run("pdftotext", $"-raw \"{path}\" -");
 
         private static string Run(string program, string arguments)

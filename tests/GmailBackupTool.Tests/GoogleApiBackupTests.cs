@@ -115,11 +115,15 @@ namespace GmailBackupTool.Tests
             var ids = items.Value.Select(i => i.Id).ToList();
             Assert.Equal(3, ids.Count);
 
+            // Under a day-first culture too, event times keep their day, month and UTC.
             string icsDest = TempDir.Create("ics");
+            var culture = System.Globalization.CultureInfo.CurrentCulture;
+            System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("en-GB");
             var ics = await service.RunAsync(token, new CalendarBackupOptions
             {
                 AccountEmail = _google.Email, DestinationPath = icsDest, ExportFormat = "ICS", SelectedCalendarIds = ids
             });
+            System.Globalization.CultureInfo.CurrentCulture = culture;
             Assert.True(ics.IsSuccess, ics.ErrorMessage);
             Assert.Equal(6, ics.Value);
             var icsFiles = Directory.GetFiles(icsDest, "*.ics", SearchOption.AllDirectories);

@@ -325,7 +325,7 @@ namespace GmailBackupTool.Core.GoogleApis
                 }
 
                 JObject data;
-                try { data = JObject.Parse(body); }
+                try { data = JsonConvert.DeserializeObject<JObject>(body, new JsonSerializerSettings { DateParseHandling = DateParseHandling.None }); }
                 catch (JsonException) { return Result<JArray>.Fail("Could not fetch events: Google returned invalid JSON."); }
 
                 if (data["items"] is JArray items)

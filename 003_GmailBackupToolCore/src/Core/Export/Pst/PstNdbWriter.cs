@@ -182,7 +182,7 @@ namespace GmailBackupTool.Core.Export.Pst
                 if (r >= 128 && (r - 128) % 496 == 0)
                     WritePage(start + 2 * PageSize, new byte[496], PtypeFMap, (ulong)(start + 2 * PageSize), sig: false);
                 if (r >= 8192 && (r - 8192) % 31744 == 0)
-                    WritePage(start + 3 * PageSize, new byte[496], PtypeFPMap, (ulong)(start + 3 * PageSize), sig: false);
+                    WritePage(start + (MapPagesIn(r) - 1) * PageSize, new byte[496], PtypeFPMap, (ulong)(start + (MapPagesIn(r) - 1) * PageSize), sig: false);
             }
             _file.SetLength(eof);
 

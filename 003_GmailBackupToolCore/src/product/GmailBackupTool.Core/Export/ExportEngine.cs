@@ -386,6 +386,11 @@ namespace GmailBackupTool.Core.Export
                 {
                     throw;
                 }
+                finally
+                {
+                    // A consumer that stops early must not leave producers blocked on the full queue.
+                    renderQueue.CompleteAdding();
+                }
             }, token);
 
             try
