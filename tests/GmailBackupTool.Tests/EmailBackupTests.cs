@@ -103,6 +103,28 @@ namespace GmailBackupTool.Tests
         }
 
         [Fact]
+        public async Task Pause_HoldsTheDownloadUntilResumed()
+        {
+            string user = _imap.CreateUser();
+            _imap.Append(user, "INBOX", Enumerable.Range(1, 5).Select(i => TestMail.Text("Held " + i, "body " + i)).ToArray());
+            var run = NewRun();
+            var reached = new TaskCompletionSource();
+            var resume = new TaskCompletionSource();
+
+            var backup = run.Service.RunAsync(TestMail.Options(user, run.Destination, _imap), DovecotFixture.Password, null,
+                default, null, null, token => { reached.TrySetResult(); return resume.Task.WaitAsync(token); });
+            await reached.Task.WaitAsync(TimeSpan.FromSeconds(30));
+            await Task.Delay(500);
+            Assert.False(backup.IsCompleted);
+            Assert.Empty(await run.Db.GetMessagesByAccountAsync(user));
+
+            resume.SetResult();
+            var result = await backup;
+            Assert.True(result.IsSuccess, result.ErrorMessage);
+            Assert.Equal(5, result.Value.EmailsProcessed);
+        }
+
+        [Fact]
         public async Task FreeEdition_StopsAtOneHundredEmails()
         {
             string user = _imap.CreateUser();

@@ -162,6 +162,10 @@ namespace GmailBackupTool.UI.Views
             _allParams  = paramsList;
             _backupMode = mode;
             _params     = paramsList[0];
+            _accountPercentages = new double[paramsList.Count];
+            _accountItems.Clear();
+            foreach (var p in paramsList)
+                _accountItems.Add(new AccountProgressItem { Email = p.Email });  // ResetProgressPanel sets them Pending
             MultiAccountCard.Visibility = Visibility.Visible;
             SetBackupModeSelector(mode);
             TbActiveAccount.Text = $"{paramsList.Count} accounts queued";
@@ -370,6 +374,13 @@ namespace GmailBackupTool.UI.Views
                 BtnPauseResume.Content = "▶ Resume";
                 TbStatusMessage.Text = "Paused. Click Resume to continue.";
             }
+        }
+
+        /// <summary>Holds the backup service between messages while the user has paused.</summary>
+        private async Task WaitIfPausedAsync(CancellationToken token)
+        {
+            await _pauseGate.WaitAsync(token).ConfigureAwait(false);
+            _pauseGate.Release();
         }
 
         // ── Core backup logic ──────────────────────────────────────────────────
@@ -822,7 +833,8 @@ namespace GmailBackupTool.UI.Views
                     backupProgress,
                     token,
                     sharedFreeTierLimiter,
-                    onSavedEml);
+                    onSavedEml,
+                    WaitIfPausedAsync);
             }
             else
             {
@@ -832,7 +844,8 @@ namespace GmailBackupTool.UI.Views
                     backupProgress,
                     token,
                     sharedFreeTierLimiter,
-                    onSavedEml);
+                    onSavedEml,
+                    WaitIfPausedAsync);
             }
 
             backup = await backupTask.ConfigureAwait(false);

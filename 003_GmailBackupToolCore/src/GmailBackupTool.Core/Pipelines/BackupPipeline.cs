@@ -37,6 +37,7 @@ namespace GmailBackupTool.Core.Pipelines
         private readonly CommercialModePolicy _commercialPolicy;
         private readonly FreeTierEmailLimiter _freeTierLimiter;
         private readonly Action<SavedEmlEvent>? _onEmailSaved;
+        private readonly Func<CancellationToken, Task>? _waitIfPausedAsync;
 
         // Live per-folder progress: written by the folder loop, read by ReportLiveProgress().
         private IProgress<BackupProgressInfo>? _liveProgress;
@@ -76,7 +77,8 @@ namespace GmailBackupTool.Core.Pipelines
             string jobId,
             CommercialModePolicy? commercialPolicy = null,
             FreeTierEmailLimiter? sharedFreeTierLimiter = null,
-            Action<SavedEmlEvent>? onEmailSaved = null)
+            Action<SavedEmlEvent>? onEmailSaved = null,
+            Func<CancellationToken, Task>? waitIfPausedAsync = null)
         {
             _db = db ?? throw new ArgumentNullException(nameof(db));
             _storage = storage ?? throw new ArgumentNullException(nameof(storage));
@@ -86,6 +88,7 @@ namespace GmailBackupTool.Core.Pipelines
             _commercialPolicy = commercialPolicy ?? CommercialModePolicy.Instance;
             _freeTierLimiter = sharedFreeTierLimiter ?? new FreeTierEmailLimiter(_commercialPolicy);
             _onEmailSaved = onEmailSaved;
+            _waitIfPausedAsync = waitIfPausedAsync;
         }
 
         // ------------------------------------------------------------------ Run
@@ -285,6 +288,9 @@ namespace GmailBackupTool.Core.Pipelines
                                 _freeTierLimitReached = true;
                                 break;
                             }
+
+                            if (_waitIfPausedAsync != null)
+                                await _waitIfPausedAsync(token).ConfigureAwait(false);
 
                             var uid = uidsToFetch[i];
 

@@ -34,7 +34,8 @@ namespace GmailBackupTool.Core.Services
             IProgress<BackupProgressInfo> progress,
             CancellationToken          token                   = default,
             FreeTierEmailLimiter       sharedFreeTierLimiter   = null,
-            Action<SavedEmlEvent>      onEmailSaved            = null)
+            Action<SavedEmlEvent>      onEmailSaved            = null,
+            Func<CancellationToken, Task> waitIfPausedAsync    = null)
         {
             var validation = ValidateOptions(options, password);
             if (validation.IsFailure)
@@ -42,7 +43,7 @@ namespace GmailBackupTool.Core.Services
 
             options.AuthMode = ImapAuthMode.Password;
             return await ExecuteBackupAsync(options, password, progress, token,
-                sharedFreeTierLimiter, onEmailSaved).ConfigureAwait(false);
+                sharedFreeTierLimiter, onEmailSaved, waitIfPausedAsync).ConfigureAwait(false);
         }
 
         // ── OAuth backup (one-click sign-in) ─────────────────────────────────
@@ -52,7 +53,8 @@ namespace GmailBackupTool.Core.Services
             IProgress<BackupProgressInfo> progress,
             CancellationToken          token                   = default,
             FreeTierEmailLimiter       sharedFreeTierLimiter   = null,
-            Action<SavedEmlEvent>      onEmailSaved            = null)
+            Action<SavedEmlEvent>      onEmailSaved            = null,
+            Func<CancellationToken, Task> waitIfPausedAsync    = null)
         {
             if (options == null)
                 return Result<BackupJob>.Fail("Backup options are required.");
@@ -82,7 +84,7 @@ namespace GmailBackupTool.Core.Services
             options.AuthMode     = ImapAuthMode.OAuth2;
 
             return await ExecuteBackupAsync(options, accessToken, progress, token,
-                sharedFreeTierLimiter, onEmailSaved).ConfigureAwait(false);
+                sharedFreeTierLimiter, onEmailSaved, waitIfPausedAsync).ConfigureAwait(false);
         }
 
         // ── Shared execution core ─────────────────────────────────────────────
@@ -93,7 +95,8 @@ namespace GmailBackupTool.Core.Services
             IProgress<BackupProgressInfo> progress,
             CancellationToken          token,
             FreeTierEmailLimiter       sharedFreeTierLimiter,
-            Action<SavedEmlEvent>      onEmailSaved)
+            Action<SavedEmlEvent>      onEmailSaved,
+            Func<CancellationToken, Task> waitIfPausedAsync)
         {
             ApplyFreeTierRestrictions(options);
 
@@ -121,7 +124,7 @@ namespace GmailBackupTool.Core.Services
                 var pipeline = new BackupPipeline(
                     _db, _storage, options, credential, job.Id,
                     null, sharedFreeTierLimiter,
-                    onEmailSaved);
+                    onEmailSaved, waitIfPausedAsync);
 
                 await pipeline.RunAsync(progress, token).ConfigureAwait(false);
 
