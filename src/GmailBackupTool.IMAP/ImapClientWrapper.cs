@@ -71,7 +71,7 @@ namespace GmailBackupTool.IMAP
 
         public static async Task<Result> TestConnectionAsync(string host, int port, bool useSsl, string email, string password, CancellationToken token = default)
         {
-            if (string.IsNullOrWhiteSpace(host)) return Result.Fail("Gmail server hostname is required.");
+            if (string.IsNullOrWhiteSpace(host)) return Result.Fail("IMAP server hostname is required.");
             if (string.IsNullOrWhiteSpace(email)) return Result.Fail("Email address is required.");
             if (string.IsNullOrWhiteSpace(password)) return Result.Fail("Password is required.");
 
@@ -118,13 +118,13 @@ namespace GmailBackupTool.IMAP
             }
             catch (Exception ex)
             {
-                return Result.Fail($"Could not connect to Gmail Gmail.\n\nDetails: {ex.Message}");
+                return Result.Fail($"Could not connect to Gmail IMAP.\n\nDetails: {ex.Message}");
             }
         }
 
         public static Task<Result<List<FolderItem>>> GetFoldersWithCountsAsync(string host, int port, bool useSsl, string email, string password, CancellationToken token = default)
         {
-            if (string.IsNullOrWhiteSpace(host)) return Task.FromResult(Result<List<FolderItem>>.Fail("Gmail server hostname is required."));
+            if (string.IsNullOrWhiteSpace(host)) return Task.FromResult(Result<List<FolderItem>>.Fail("IMAP server hostname is required."));
             if (string.IsNullOrWhiteSpace(email)) return Task.FromResult(Result<List<FolderItem>>.Fail("Email address is required."));
             if (string.IsNullOrWhiteSpace(password)) return Task.FromResult(Result<List<FolderItem>>.Fail("Password is required."));
             return GetFoldersWithCountsInternalAsync(host, port, useSsl, email, password, ImapAuthMode.Password, token);
@@ -273,7 +273,7 @@ namespace GmailBackupTool.IMAP
             }
         }
 
-        /// <summary>Open a Gmail server connection.</summary>
+        /// <summary>Open an IMAP server connection.</summary>
         public async Task<Result> ConnectAsync(CancellationToken token = default)
         {
             try
@@ -537,7 +537,7 @@ namespace GmailBackupTool.IMAP
         private void EnsureConnected()
         {
             if (_client == null || !_client.IsConnected || !_client.IsAuthenticated)
-                throw new InvalidOperationException("Gmail client is not connected. Call ConnectAsync() first.");
+                throw new InvalidOperationException("IMAP client is not connected. Call ConnectAsync() first.");
         }
 
         private static string BuildAuthFailMessage(string email, string host, string details)
@@ -548,7 +548,7 @@ namespace GmailBackupTool.IMAP
             return
                 "Authentication failed. The email server rejected the login.\n\n" +
                 (string.IsNullOrWhiteSpace(reqLine) ? "" : $"Requirement: {reqLine}\n\n") +
-                "Please verify the email address and password, and make sure Gmail access is enabled.\n\n" +
+                "Please verify the email address and password, and make sure IMAP access is enabled.\n\n" +
                 $"Server details: {details}";
         }
 
@@ -561,13 +561,13 @@ namespace GmailBackupTool.IMAP
                 return "Gmail requires an App Password when 2-Step Verification is enabled.";
 
             if (host.Contains("yahoo") || host.Contains("aol"))
-                return "Yahoo/AOL require an app password for third-party Gmail clients.";
+                return "Yahoo/AOL require an app password for third-party IMAP clients.";
 
             if (host.Contains("icloud") || host.Contains("me.com"))
-                return "iCloud requires an app-specific password for third-party Gmail clients.";
+                return "iCloud requires an app-specific password for third-party IMAP clients.";
 
             if (host.Contains("outlook") || host.Contains("office365"))
-                return "Microsoft accounts may block basic Gmail login when modern authentication is enforced.";
+                return "Microsoft accounts may block basic IMAP login when modern authentication is enforced.";
 
             return string.Empty;
         }

@@ -18,7 +18,7 @@ namespace GmailBackupTool.Common.Helpers
                         RequiresAppPassword  = true,
                         AppPasswordHint      = "Gmail requires an App Password if 2-Step Verification is enabled. " +
                                                "Go to: Google Account → Security → App Passwords → Mail → Windows Computer.",
-                        EnableImapHint       = "Enable Gmail in Gmail: Settings → See all settings → Forwarding and POP/Gmail → Enable Gmail → Save."
+                        EnableImapHint       = "Enable IMAP in Gmail: Settings → See all settings → Forwarding and POP/IMAP → Enable IMAP → Save."
                     }
                 },
                 {
@@ -38,10 +38,10 @@ namespace GmailBackupTool.Common.Helpers
                     {
                         ProviderId           = "Webde",
                         DisplayName          = "Web.de",
-                        ImapHost             = "Gmail.web.de",
+                        ImapHost             = "imap.web.de",
                         Port                 = 993,
                         UseSsl               = true,
-                        EnableImapHint       = "Web.de: Same as GMX — Settings → Email → POP3 & Gmail → Activate Gmail."
+                        EnableImapHint       = "Web.de: Same as GMX — Settings → Email → POP3 & IMAP → Activate IMAP."
                     }
                 },
                 {
@@ -49,12 +49,12 @@ namespace GmailBackupTool.Common.Helpers
                     {
                         ProviderId           = "163",
                         DisplayName          = "163.com (NetEase)",
-                        ImapHost             = "Gmail.163.com",
+                        ImapHost             = "imap.163.com",
                         Port                 = 993,
                         UseSsl               = true,
                         RequiresAppPassword  = true,
-                        AppPasswordHint      = "163.com: Settings → POP3/SMTP/Gmail → Enable Gmail → Generate client authorization password.",
-                        EnableImapHint       = "163.com: Settings → POP3/SMTP/Gmail → Enable Gmail."
+                        AppPasswordHint      = "163.com: Settings → POP3/SMTP/IMAP → Enable IMAP → Generate client authorization password.",
+                        EnableImapHint       = "163.com: Settings → POP3/SMTP/IMAP → Enable IMAP."
                     }
                 },
                 {
@@ -62,7 +62,7 @@ namespace GmailBackupTool.Common.Helpers
                     {
                         ProviderId           = "126",
                         DisplayName          = "126.com (NetEase)",
-                        ImapHost             = "Gmail.126.com",
+                        ImapHost             = "imap.126.com",
                         Port                 = 993,
                         UseSsl               = true,
                         RequiresAppPassword  = true,
@@ -74,12 +74,12 @@ namespace GmailBackupTool.Common.Helpers
                     {
                         ProviderId           = "Naver",
                         DisplayName          = "Naver Mail",
-                        ImapHost             = "Gmail.naver.com",
+                        ImapHost             = "imap.naver.com",
                         Port                 = 993,
                         UseSsl               = true,
                         RequiresAppPassword  = true,
-                        AppPasswordHint      = "Naver: Settings → Gmail/SMTP → Use app password.",
-                        EnableImapHint       = "Naver: Settings → Gmail/SMTP settings → Use Gmail/SMTP → Save."
+                        AppPasswordHint      = "Naver: Settings → IMAP/SMTP → Use app password.",
+                        EnableImapHint       = "Naver: Settings → IMAP/SMTP settings → Use IMAP/SMTP → Save."
                     }
                 },
                 {
@@ -87,7 +87,7 @@ namespace GmailBackupTool.Common.Helpers
                     {
                         ProviderId           = "Mailcom",
                         DisplayName          = "Mail.com",
-                        ImapHost             = "Gmail.mail.com",
+                        ImapHost             = "imap.mail.com",
                         Port                 = 993,
                         UseSsl               = true
                     }

@@ -52,7 +52,7 @@ namespace GmailBackupTool.Core.Pipelines
         private int _errorCount;
         private volatile bool _freeTierLimitReached;
         private int _knownUidTotal;     // sum of folder.EmailCount for progress %
-        private int _totalEmails;       // best estimate: uses Gmail SEARCH-based count
+        private int _totalEmails;       // best estimate: uses IMAP SEARCH-based count
         private int _emailsDone;        // total messages attempted (skipped+fetched)
         private long _totalBytesProcessed; // running sum of saved .eml bytes
 
@@ -173,7 +173,7 @@ namespace GmailBackupTool.Core.Pipelines
                     lastUid = syncState.LastUid;
             }
 
-            // List UIDs via cheap UID SEARCH + open folder (Gmail SEARCH-based count)
+            // List UIDs via cheap UID SEARCH + open folder (IMAP SEARCH-based count)
             List<UniqueId> uids;
             IMailFolder? imapFolder = null;
             try

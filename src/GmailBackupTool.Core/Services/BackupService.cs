@@ -26,7 +26,7 @@ namespace GmailBackupTool.Core.Services
             _oauthService = oauthService ?? new GoogleOAuthService();
         }
 
-        // ── Gmail password/App-password backup ───────────────────────────────
+        // ── IMAP password/App-password backup ───────────────────────────────
 
         public async Task<Result<BackupJob>> RunAsync(
             BackupOptions              options,
@@ -215,9 +215,9 @@ namespace GmailBackupTool.Core.Services
             if (string.IsNullOrWhiteSpace(password))
                 return Result.Fail("Password is required.");
             if (string.IsNullOrWhiteSpace(options.ImapHost))
-                return Result.Fail("Gmail server is required.");
+                return Result.Fail("IMAP server is required.");
             if (options.Port < 1 || options.Port > 65535)
-                return Result.Fail("Gmail port must be between 1 and 65535.");
+                return Result.Fail("IMAP port must be between 1 and 65535.");
             if (!options.IsDestinationValid)
                 return Result.Fail("Destination path is required.");
             if (!options.IsDateRangeValid)

@@ -67,7 +67,7 @@ namespace GmailBackupTool.UI.Views
 
             GeneralSettingsCard.Visibility = Visibility.Visible;
             StorageSettingsCard.Visibility = email ? Visibility.Visible : Visibility.Collapsed;
-            GmailConnectionCard.Visibility = email ? Visibility.Visible : Visibility.Collapsed;
+            ImapConnectionCard.Visibility = email ? Visibility.Visible : Visibility.Collapsed;
             MultiAccountSettingsCard.Visibility = email ? Visibility.Visible : Visibility.Collapsed;
             ServiceDefaultsCard.Visibility = email ? Visibility.Collapsed : Visibility.Visible;
             ContactDefaultsPanel.Visibility = contacts ? Visibility.Visible : Visibility.Collapsed;
