@@ -214,7 +214,7 @@ namespace GmailBackupTool.IMAP
                 foreach (var f in all)
                 {
                     token.ThrowIfCancellationRequested();
-                    if (((IMailFolder)f).Attributes.HasFlag(FolderAttributes.NoSelect)) continue;
+                    if (f.Attributes.HasFlag(FolderAttributes.NoSelect)) continue;
 
                     int count = 0;
                     if (includeCounts)
@@ -361,7 +361,7 @@ namespace GmailBackupTool.IMAP
                 foreach (var folder in all)
                 {
                     token.ThrowIfCancellationRequested();
-                    if (((IMailFolder)folder).Attributes.HasFlag(FolderAttributes.NoSelect))
+                    if (folder.Attributes.HasFlag(FolderAttributes.NoSelect))
                         continue;
 
                     int count = 0;
