@@ -1,35 +1,19 @@
 using System;
-
 using System.Collections.Concurrent;
-
 using System.Collections.Generic;
-
 using System.Globalization;
-
 using System.IO;
-
 using System.Linq;
-
 using System.Net;
-
 using System.Text;
-
 using System.Text.RegularExpressions;
-
 using System.Threading;
-
 using System.Threading.Tasks;
-
 using GmailBackupTool.Common.Helpers;
-
 using GmailBackupTool.Common.Models;
-
 using GmailBackupTool.Storage;
-
 using MimeKit;
-
 using MsgKit;
-
 using MsgKit.Enums;
 using Task = System.Threading.Tasks.Task;
 
@@ -38,17 +22,13 @@ namespace GmailBackupTool.Core.Export
     public class ExportEngine
     {
         private readonly StorageService  _storage;
-
         private readonly DatabaseService _db;
-
         private readonly GmailBackupTool.Core.Licensing.CommercialModePolicy _commercialPolicy;
 
         private static readonly int MaxParallelExports =
-
             Math.Max(4, Math.Min(Environment.ProcessorCount, 12));
 
         private static readonly int MaxParallelMsgExports =
-
             Math.Max(4, Math.Min(Environment.ProcessorCount * 2, 16));
 
         /// <summary>UTF-8 without BOM for MBOX compatibility.</summary>
@@ -60,7 +40,6 @@ namespace GmailBackupTool.Core.Export
             GmailBackupTool.Core.Licensing.CommercialModePolicy commercialPolicy = null)
         {
             _storage = storage ?? throw new ArgumentNullException(nameof(storage));
-
             _db      = db      ?? throw new ArgumentNullException(nameof(db));
             _commercialPolicy = commercialPolicy ?? GmailBackupTool.Core.Licensing.CommercialModePolicy.Instance;
         }
@@ -1047,7 +1026,7 @@ namespace GmailBackupTool.Core.Export
                     var loaded = PdfImageLoader.TryLoad(e.Src);
                     if (loaded != null)
                     {
-                        e.Callback((object)loaded);
+                        e.Callback(loaded);
                         return;
                     }
                 }

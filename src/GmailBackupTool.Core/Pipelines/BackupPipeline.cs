@@ -32,7 +32,7 @@ namespace GmailBackupTool.Core.Pipelines
         private readonly DatabaseService _db;
         private readonly StorageService _storage;
         private readonly BackupOptions _options;
-        private readonly string? _password;
+        private readonly string? _credential;   // password OR OAuth access token
         private readonly string _jobId;
         private readonly CommercialModePolicy _commercialPolicy;
         private readonly FreeTierEmailLimiter _freeTierLimiter;
@@ -46,7 +46,7 @@ namespace GmailBackupTool.Core.Pipelines
         private int _liveFolderTotal;
         private int _liveFolderSavedCount;
 
-        // Counters are now updated from multiple threads → use Interlocked / atomic primitives.
+        // Counters are updated from multiple threads → use Interlocked / atomic primitives.
         private int _emailsProcessed;
         private int _emailsSkipped;
         private int _errorCount;
@@ -73,7 +73,7 @@ namespace GmailBackupTool.Core.Pipelines
             DatabaseService db,
             StorageService storage,
             BackupOptions options,
-            string? password,
+            string? credential,
             string jobId,
             CommercialModePolicy? commercialPolicy = null,
             FreeTierEmailLimiter? sharedFreeTierLimiter = null,
@@ -83,7 +83,7 @@ namespace GmailBackupTool.Core.Pipelines
             _db = db ?? throw new ArgumentNullException(nameof(db));
             _storage = storage ?? throw new ArgumentNullException(nameof(storage));
             _options = options ?? throw new ArgumentNullException(nameof(options));
-            _password = password;
+            _credential = credential;
             _jobId = jobId;
             _commercialPolicy = commercialPolicy ?? CommercialModePolicy.Instance;
             _freeTierLimiter = sharedFreeTierLimiter ?? new FreeTierEmailLimiter(_commercialPolicy);
@@ -103,7 +103,7 @@ namespace GmailBackupTool.Core.Pipelines
                 _options.Port,
                 _options.UseSsl,
                 _options.Email,
-                _password,
+                _credential,
                 _options.AuthMode,
                 GmailBackupTool.Common.Helpers.ImapClientSettings.AllowInvalidSslCertificates,
                 GmailBackupTool.Common.Helpers.ImapClientSettings.TimeoutSeconds))
@@ -180,8 +180,8 @@ namespace GmailBackupTool.Core.Pipelines
             {
                 (uids, imapFolder) = await client.GetFolderUidsAndOpenAsync(
                     folder.FullPath, lastUid,
-                    IsDateRangeEnabled() ? (DateTime?)_options.DateFrom : null,
-                    IsDateRangeEnabled() ? (DateTime?)_options.DateTo : null,
+                    IsDateRangeEnabled() ? _options.DateFrom : null,
+                    IsDateRangeEnabled() ? _options.DateTo : null,
                     token).ConfigureAwait(false);
             }
             catch (OperationCanceledException)
@@ -225,8 +225,7 @@ namespace GmailBackupTool.Core.Pipelines
             // Reset the live-progress folder counter and arm the per-message reporter.
             // ReportLiveProgress() bumps the counter on every successful save and pushes
             // a UI update each time, so the bar moves continuously even when
-            // many messages land in the same batch — no more "stuck at 0/10k" for
-            // a whole download batch.
+            // many messages land in the same batch.
             _liveProgress = progress;
             _liveFolderIndex = folderIndex;
             _liveFolderName = folder.DisplayName;
