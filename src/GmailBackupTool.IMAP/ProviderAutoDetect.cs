@@ -9,35 +9,35 @@ using GmailBackupTool.Common.Helpers;
 namespace GmailBackupTool.IMAP
 {
     /// <summary>
-    /// IMAP提供程序自动检测
-    /// 根据邮箱域名自动匹配已知提供程序的IMAP/SMTP配置和所需的额外参数。
-    /// 使用Common层的知识库作为数据源，本类暴露便捷方法供IMAP备份/恢复逻辑调用。
+    /// IMAP provider auto-detection.
+    /// Matches an email domain to a known provider's IMAP/SMTP settings and the extra parameters it needs.
+    /// Uses the Common layer's provider table as its source; this class exposes shortcuts for the IMAP backup/restore logic.
     /// </summary>
     public static class ProviderAutoDetect
     {
         /// <summary>
-        /// 根据邮箱地址自动检测IMAP提供程序配置（委托给 ProviderConfig）
+        /// Detects the IMAP provider settings from an email address (delegates to ProviderConfig).
         /// </summary>
-        /// <param name="email">用户邮箱地址</param>
-        /// <returns>匹配的提供程序配置；未匹配返回null（表示提供程序未知，调用者应使用默认配置）</returns>
+        /// <param name="email">The user's email address</param>
+        /// <returns>The matching provider settings; null when none matches (the provider is unknown and the caller should use defaults)</returns>
         public static ImapProviderConfig DetectFromEmail(string email)
             => ProviderConfig.DetectFromEmail(email);
 
         /// <summary>
-        /// 根据提供程序Id获取IMAP配置（委托给 ProviderConfig）
+        /// Gets the IMAP settings of a provider id (delegates to ProviderConfig).
         /// </summary>
-        /// <param name="providerId">提供程序标识（gmail / outlook / qq / 163 / ...）</param>
-        /// <returns>匹配的配置，不存在返回 null</returns>
+        /// <param name="providerId">Provider id (gmail / outlook / qq / 163 / ...)</param>
+        /// <returns>The matching settings, or null when there are none</returns>
         public static ImapProviderConfig GetById(string providerId)
             => ProviderConfig.GetById(providerId);
 
         /// <summary>
-        /// 根据IMAP服务器地址自动获取文件夹操作延迟（毫秒）。
-        /// 不同提供商对文件夹重命名/创建后的服务器索引刷新速度不同，
-        /// 不设置足够延迟会导致后续操作（STATUS/FETCH）失败。
+        /// Gets the delay (milliseconds) to wait after folder operations, by IMAP server address.
+        /// Providers refresh their server index after a folder rename/create at different speeds;
+        /// without enough delay, the following operations (STATUS/FETCH) fail.
         /// </summary>
-        /// <param name="imapHost">IMAP服务器地址（如 imap.gmail.com）</param>
-        /// <returns>延迟毫秒数（默认1000ms，根据提供商调整）</returns>
+        /// <param name="imapHost">IMAP server address (e.g. imap.gmail.com)</param>
+        /// <returns>Delay in milliseconds (1000 ms by default, adjusted per provider)</returns>
         public static int GetAppendDelayMs(string imapHost)
         {
             if (string.IsNullOrWhiteSpace(imapHost))
@@ -66,15 +66,15 @@ namespace GmailBackupTool.IMAP
             if (host == "127.0.0.1")
                 return 500;
 
-            // 无匹配时返回默认值
+            // No match: the default
             return 1000;
         }
 
         /// <summary>
-        /// 根据IMAP服务器地址自动获取操作超时时间（秒）。
+        /// Gets the operation timeout (seconds) by IMAP server address.
         /// </summary>
-        /// <param name="imapHost">IMAP服务器地址</param>
-        /// <returns>操作超时秒数（默认30秒）</returns>
+        /// <param name="imapHost">IMAP server address</param>
+        /// <returns>Operation timeout in seconds (30 by default)</returns>
         public static int GetTimeoutSeconds(string imapHost)
         {
             if (string.IsNullOrWhiteSpace(imapHost))
@@ -91,38 +91,38 @@ namespace GmailBackupTool.IMAP
         }
 
         /// <summary>
-        /// 判断是否需要应用专用密码（委托给 ProviderConfig）
+        /// Whether an app-specific password is needed (delegates to ProviderConfig).
         /// </summary>
-        /// <param name="email">邮箱地址</param>
-        /// <returns>true=该邮箱提供商需要应用专用密码而非主密码</returns>
+        /// <param name="email">Email address</param>
+        /// <returns>true when the provider needs an app-specific password instead of the main password</returns>
         public static bool RequiresAppPassword(string email)
             => DetectFromEmail(email)?.RequiresAppPassword ?? false;
 
         /// <summary>
-        /// 获取应用专用密码提示信息（委托给 ProviderConfig）
+        /// Gets the app-specific password hint (delegates to ProviderConfig).
         /// </summary>
         public static string GetAppPasswordHint(string email)
             => DetectFromEmail(email)?.AppPasswordHint ?? "";
 
         /// <summary>
-        /// 获取启用IMAP的提示信息（委托给 ProviderConfig）
+        /// Gets the hint for enabling IMAP (delegates to ProviderConfig).
         /// </summary>
         public static string GetEnableImapHint(string email)
             => DetectFromEmail(email)?.EnableImapHint ?? "";
     }
 
     /// <summary>
-    /// Gmail IMAP 默认配置常量。
+    /// Gmail IMAP default settings.
     /// </summary>
     internal static class GoogleOAuthConstants
     {
-        /// <summary>Gmail IMAP 默认服务器地址</summary>
+        /// <summary>Gmail IMAP default server address</summary>
         public const string ImapHost = "imap.gmail.com";
 
-        /// <summary>Gmail IMAP 默认端口（SSL/TLS）</summary>
+        /// <summary>Gmail IMAP default port (SSL/TLS)</summary>
         public const int ImapPort = 993;
 
-        /// <summary>是否默认启用 SSL/TLS</summary>
+        /// <summary>Whether SSL/TLS is on by default</summary>
         public const bool UseSsl = true;
     }
 }
