@@ -42,10 +42,8 @@ namespace GmailBackupTool.UI.Views
                 {
                     Id = a.Id,
                     Email = a.Email,
-                    ServerInfo = $"{a.ImapHost}:{a.Port}  |  {(a.UseSsl ? "SSL/TLS" : "STARTTLS")}",
-                    LastBackupText = a.LastBackupAt.HasValue
-                        ? $"Last backup: {a.LastBackupAt.Value:dd MMM yyyy  HH:mm}"
-                        : "Never backed up"
+                    ServerInfo = a.ServerDisplay,
+                    LastBackupText = a.LastBackupDisplay
                 }).ToList();
             }
             catch (Exception ex)

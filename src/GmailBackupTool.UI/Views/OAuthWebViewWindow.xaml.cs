@@ -235,9 +235,7 @@ namespace GmailBackupTool.UI.Views
         /// </summary>
         private static string GetUserDataFolder()
         {
-            var tempPath = Path.GetTempPath();
-            var folder = Path.Combine(tempPath, "GmailBackupTool", "WebView2Cache");
-            return folder;
+            return Path.Combine(TempFileCleanup.SystemTempDirectory, "WebView2Cache");
         }
     }
 }

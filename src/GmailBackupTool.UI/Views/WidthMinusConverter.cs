@@ -8,7 +8,7 @@ namespace GmailBackupTool.UI.Views
     {
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            double width = value is double ? (double)value : 0.0;
+            double width = value is double d ? d : 0.0;
             double subtract = 0;
 
             if (parameter != null)
