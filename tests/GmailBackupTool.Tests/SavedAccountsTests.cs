@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using GmailBackupTool.Common.Models;
+using GmailBackupTool.IMAP;
 using GmailBackupTool.Storage;
 using Xunit;
 
@@ -29,6 +30,15 @@ namespace GmailBackupTool.Tests
             var left = (await db.GetAllAccountsAsync()).ToList();
             Assert.Equal("two@example.test", Assert.Single(left).Email);
             Assert.Equal(143, left[0].Port);
+        }
+
+        [Fact]
+        public void ProviderDetection_KnowsGmailYahooAndMicrosoft365Domains()
+        {
+            Assert.Equal("imap.gmail.com", ProviderAutoDetect.DetectFromEmail("someone@gmail.com").ImapHost);
+            Assert.Equal("imap.mail.yahoo.com", ProviderAutoDetect.DetectFromEmail("someone@yahoo.co.uk").ImapHost);
+            Assert.Equal("outlook.office365.com", ProviderAutoDetect.DetectFromEmail("someone@contoso.onmicrosoft.com").ImapHost);
+            Assert.Null(ProviderAutoDetect.DetectFromEmail("someone@example.test"));
         }
 
         [Fact]

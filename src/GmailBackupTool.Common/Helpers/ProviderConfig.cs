@@ -91,6 +91,28 @@ namespace GmailBackupTool.Common.Helpers
                         Port                 = 993,
                         UseSsl               = true
                     }
+                },
+                {
+                    "Yahoo", new ImapProviderConfig
+                    {
+                        ProviderId           = "Yahoo",
+                        DisplayName          = "Yahoo Mail",
+                        ImapHost             = "imap.mail.yahoo.com",
+                        Port                 = 993,
+                        UseSsl               = true,
+                        RequiresAppPassword  = true,
+                        AppPasswordHint      = "Yahoo: Account Info → Account security → Generate app password."
+                    }
+                },
+                {
+                    "Office365", new ImapProviderConfig
+                    {
+                        ProviderId           = "Office365",
+                        DisplayName          = "Microsoft 365",
+                        ImapHost             = "outlook.office365.com",
+                        Port                 = 993,
+                        UseSsl               = true
+                    }
                 }
             };
 
