@@ -278,6 +278,8 @@ namespace GmailBackupTool.IMAP
         {
             try
             {
+                await DisconnectAsync().ConfigureAwait(false);
+                _client?.Dispose();
                 _client = new ImapClient();
 
                 await ConnectAndAuthenticateAsync(_client, _host, _port, _useSsl, _email, _credential, _authMode, _allowInvalidSsl, _timeoutSeconds, token).ConfigureAwait(false);
