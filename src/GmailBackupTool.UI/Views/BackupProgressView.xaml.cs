@@ -332,9 +332,9 @@ namespace GmailBackupTool.UI.Views
             finally
             {
                 _isRunning = false;
-                _isPaused  = false;
-                if (_pauseGate.CurrentCount == 0)
+                if (_isPaused)
                     _pauseGate.Release();
+                _isPaused  = false;
                 BtnStartBackup.IsEnabled = true;
                 BtnStop.IsEnabled        = false;
                 BtnPauseResume.IsEnabled = false;
@@ -348,15 +348,19 @@ namespace GmailBackupTool.UI.Views
 
         private void BtnStop_Click(object sender, RoutedEventArgs e)
         {
-            if (_pauseGate.CurrentCount == 0)
+            // Release only the hold that Pause took; a progress callback may be passing the gate.
+            if (_isPaused)
+            {
+                _isPaused = false;
                 _pauseGate.Release();
+            }
             _cts?.Cancel();
             BtnStop.IsEnabled        = false;
             BtnPauseResume.IsEnabled = false;
             TbStatusMessage.Text = "Stopping...";
         }
 
-        private void BtnPauseResume_Click(object sender, RoutedEventArgs e)
+        private async void BtnPauseResume_Click(object sender, RoutedEventArgs e)
         {
             if (!_isRunning) return;
 
@@ -370,7 +374,7 @@ namespace GmailBackupTool.UI.Views
             else
             {
                 _isPaused = true;
-                _pauseGate.Wait(0);
+                await _pauseGate.WaitAsync();
                 BtnPauseResume.Content = "▶ Resume";
                 TbStatusMessage.Text = "Paused. Click Resume to continue.";
             }
@@ -1112,14 +1116,15 @@ namespace GmailBackupTool.UI.Views
                 var account = await db.GetAccountByIdAsync(accountId).ConfigureAwait(false);
                 if (account == null)
                 {
+                    bool gmail = p.AuthMode == ImapAuthMode.OAuth2 || IsLikelyGmailAccount(p);
                     account = new EmailAccount
                     {
                         Id           = accountId,
                         Email        = p.Email,
-                        ProviderId   = "Gmail",
-                        ImapHost     = "imap.gmail.com",
-                        Port         = 993,
-                        UseSsl       = true,
+                        ProviderId   = gmail ? "Gmail" : ProviderConfig.DetectFromEmail(p.Email)?.ProviderId ?? "Others",
+                        ImapHost     = gmail ? "imap.gmail.com" : p.ImapHost,
+                        Port         = gmail ? 993 : p.Port,
+                        UseSsl       = gmail || p.UseSsl,
                         StoragePath  = p.DestinationPath,
                         IsActive     = true,
                         CreatedAt    = DateTime.UtcNow

@@ -278,8 +278,11 @@ namespace GmailBackupTool.UI.Views
                 ApplyServiceLayout();
                 ThemeManager.Apply(s.Theme);
             }
-            catch
+            catch (Exception ex)
             {
+                _settingsService.Load();
+                MessageBox.Show("Could not reset settings:\n" + ex.Message, "Reset Failed",
+                    MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
