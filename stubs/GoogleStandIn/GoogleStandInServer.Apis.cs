@@ -91,12 +91,10 @@ namespace GoogleStandIn
             WriteJson(ctx, 200, page);
         }
 
-        /// <summary>The four filters the Drive service sends, or a shared drive's files.</summary>
+        /// <summary>The four filters the Drive service sends, on My Drive or on one shared drive's files.</summary>
         private static bool MatchesDriveQuery(JObject file, string query, string driveId)
         {
-            if (!string.IsNullOrEmpty(driveId))
-                return (string)file["driveId"] == driveId;
-            if ((string)file["driveId"] != null)
+            if ((string)file["driveId"] != (string.IsNullOrEmpty(driveId) ? null : driveId))
                 return false;
             foreach (string clause in (query ?? string.Empty).Split(" and ", StringSplitOptions.RemoveEmptyEntries))
             {

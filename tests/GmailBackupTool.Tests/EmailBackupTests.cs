@@ -97,8 +97,10 @@ namespace GmailBackupTool.Tests
             _imap.Append(user, "INBOX", TestMail.Text("Third", "three"));
             options = TestMail.Options(user, run.Destination, _imap);
             options.FullMailboxExport = false;
-            var third = await run.Service.RunAsync(options, DovecotFixture.Password, null);
+            var reports = new List<BackupProgressInfo>();
+            var third = await run.Service.RunAsync(options, DovecotFixture.Password, new SyncProgress<BackupProgressInfo>(reports.Add));
             Assert.Equal(1, third.Value.EmailsProcessed);
+            Assert.Equal(100, reports.Last().PercentComplete);
             Assert.Equal(3, TestMail.ReadCache(run.Storage, user).Count);
         }
 

@@ -26,10 +26,12 @@ namespace GmailBackupTool.Tests
         /// reset, download (streaming into the exporter where the policy says so), export, clean up.
         /// Returns the export session folder.
         /// </summary>
-        private async Task<string> BackupAndExportAsync(ExportFormat format, ExportLayoutMode layout = ExportLayoutMode.OneFilePerEmail)
+        private async Task<string> BackupAndExportAsync(ExportFormat format, ExportLayoutMode layout = ExportLayoutMode.OneFilePerEmail, MimeMessage extra = null)
         {
             string user = _imap.CreateUser();
             TestMail.SeedStandard(_imap, user, OnePagePdf("Attached PDF page text"));
+            if (extra != null)
+                _imap.Append(user, "INBOX", extra);
             string destination = TempDir.Create("export");
             var db = new DatabaseService(Path.Combine(destination, "test.db"));
             var storage = new StorageService(destination, false, false, null);
@@ -65,14 +67,20 @@ namespace GmailBackupTool.Tests
         [Fact]
         public async Task Eml_OneFilePerMessage_KeepsMessageIds_AndWatermark()
         {
-            string session = await BackupAndExportAsync(ExportFormat.EML);
+            byte[] notes = Encoding.UTF8.GetBytes("Attached notes, kept as they were.");
+            string session = await BackupAndExportAsync(ExportFormat.EML,
+                extra: TestMail.WithAttachment("Text attachment", "Notes attached.", "notes.txt", notes, "text/plain"));
 
             var files = Directory.GetFiles(session, "*.eml", SearchOption.AllDirectories);
-            Assert.Equal(7, files.Length);
+            Assert.Equal(8, files.Length);
             Assert.Equal(2, Directory.GetDirectories(session).Length);
             var messages = files.Select(f => MimeMessage.Load(f)).ToList();
             Assert.Contains(messages, m => m.MessageId == TestMail.SharedMessageId);
             Assert.All(messages, m => Assert.Contains(ExportWatermark.Text, m.TextBody ?? m.HtmlBody));
+            var attached = (MimePart)messages.Single(m => m.Subject == "Text attachment").Attachments.Single();
+            using var content = new MemoryStream();
+            attached.Content.DecodeTo(content);
+            Assert.Equal(notes, content.ToArray());
         }
 
         [Fact]
@@ -133,9 +141,14 @@ namespace GmailBackupTool.Tests
         [Fact]
         public async Task Pdf_PerEmailAndPerFolder_AreRealPdfsWithTextAttachmentPagesAndWatermark()
         {
-            string perEmail = await BackupAndExportAsync(ExportFormat.PDF);
+            string perEmail = await BackupAndExportAsync(ExportFormat.PDF, extra: OfficeAttachments());
             Assert.Empty(Directory.GetFiles(perEmail, "*.html", SearchOption.AllDirectories));
-            Assert.Equal(7, Directory.GetFiles(perEmail, "*.pdf", SearchOption.AllDirectories).Length);
+            Assert.Equal(8, Directory.GetFiles(perEmail, "*.pdf", SearchOption.AllDirectories).Length);
+            string office = PdfToText(Path.Combine(perEmail, "INBOX", "Office files.pdf"));
+            Assert.Contains("Line one\nLine two", office);
+            Assert.Contains("Legacy document text", office);
+            Assert.DoesNotContain("Zq", office);
+            Assert.DoesNotContain("merged", office);
             string withAttachment = Path.Combine(perEmail, "INBOX", "With attachment.pdf");
             string text = PdfToText(withAttachment);
             Assert.Contains("With attachment", text);
@@ -157,7 +170,7 @@ namespace GmailBackupTool.Tests
         }
 
         [Fact]
-        public async Task Pdf_WhenNeitherPdfNorHtmlFallbackCanBeWritten_FailsInsteadOfHanging()
+        public async Task Exports_ThatCannotWriteTheirFiles_FailOrReportTheFailures()
         {
             string user = _imap.CreateUser();
             var subjects = Enumerable.Range(1, 12).Select(i => "Note " + i).ToList();
@@ -179,6 +192,37 @@ namespace GmailBackupTool.Tests
 
             Assert.False(export.IsSuccess);
             Assert.StartsWith("Export failed", export.ErrorMessage);
+
+            // One folder's merged PDF that cannot be written fails the export too.
+            Directory.CreateDirectory(Path.Combine(destination, user, "BlockedFolder", "INBOX", "INBOX.pdf"));
+            var merged = await new ExportEngine(storage, db).ExportAsync(user, ExportFormat.PDF, destination,
+                new ExportOptions { AccountEmail = user, ExportSessionFolder = "BlockedFolder", LayoutMode = ExportLayoutMode.OneFilePerFolder });
+            Assert.StartsWith("Export failed", merged.ErrorMessage);
+
+            // An HTML file that cannot be written is reported, not counted as exported.
+            Directory.CreateDirectory(Path.Combine(destination, user, "BlockedHtml", "INBOX", "Note 1.html"));
+            var reports = new List<ExportProgressInfo>();
+            await new ExportEngine(storage, db).ExportAsync(user, ExportFormat.HTML, destination,
+                new ExportOptions { AccountEmail = user, ExportSessionFolder = "BlockedHtml" }, new SyncProgress<ExportProgressInfo>(reports.Add));
+            Assert.Equal(11, reports.Max(r => r.FilesDone));
+            Assert.Equal("1 email(s) could not be exported — see Logs folder.", reports.Last().StatusMessage);
+        }
+
+        /// <summary>A message with a Word document (text, break, text), a legacy .doc among binary bytes, and a "PDF" that is none.</summary>
+        private static MimeMessage OfficeAttachments()
+        {
+            var docx = new MemoryStream();
+            using (var zip = new System.IO.Compression.ZipArchive(docx, System.IO.Compression.ZipArchiveMode.Create, true))
+            using (var writer = new StreamWriter(zip.CreateEntry("word/document.xml").Open()))
+                writer.Write("<w:document xmlns:w=\"http://schemas.openxmlformats.org/wordprocessingml/2006/main\"><w:body><w:p><w:r>" +
+                             "<w:t>Line one</w:t><w:br/><w:t>Line two</w:t></w:r></w:p></w:body></w:document>");
+            var message = TestMail.Text("Office files", string.Empty);
+            var builder = new BodyBuilder { TextBody = "Office files attached." };
+            builder.Attachments.Add("letter.docx", docx.ToArray(), ContentType.Parse("application/vnd.openxmlformats-officedocument.wordprocessingml.document"));
+            builder.Attachments.Add("legacy.doc", Encoding.ASCII.GetBytes("\u0001Zq\u0002Xy\u0003Legacy document text\u0000\u0004"), ContentType.Parse("application/msword"));
+            builder.Attachments.Add("scan.pdf", Encoding.ASCII.GetBytes("not really a pdf"), ContentType.Parse("application/pdf"));
+            message.Body = builder.ToMessageBody();
+            return message;
         }
 
         private static string PdfToText(string path) => Run("pdftotext", $"-raw \"{path}\" -");

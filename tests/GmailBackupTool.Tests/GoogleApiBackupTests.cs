@@ -29,7 +29,7 @@ namespace GmailBackupTool.Tests
                 .ToDictionary(f => Path.GetRelativePath(root, f).Replace('\\', '/'), f => f);
 
         [Fact]
-        public async Task Drive_ListsTheTree_AndBacksUpMyDriveWithExportsDuplicatesAndShortcuts()
+        public async Task Drive_ListsTheTree_BacksUpMyDrive_AndTheNextRunSkipsWhatIsUnchanged()
         {
             string token = await TokenAsync();
             var service = new GoogleDriveBackupService();
@@ -39,8 +39,10 @@ namespace GmailBackupTool.Tests
             var myDrive = items.Value.Single(i => i.Id == "my_drive");
             var projects = myDrive.Children.Single(c => c.DisplayName == "Projects");
             Assert.Equal(new[] { "Budget", "Plan" }, projects.Children.Select(c => c.DisplayName).OrderBy(n => n));
+            Assert.Contains(myDrive.Children, c => c.DisplayName == "shared-by-me.txt");
+            Assert.DoesNotContain(items.Value, i => i.Id == "shared_with_me");
             Assert.Contains(items.Value, i => i.Id == "shared_drive:sd1" && i.DisplayName == "Team Drive" && i.Count == 1);
-            Assert.Contains(items.Value, i => i.Id == "trash" && i.Count == 1);
+            Assert.Contains(items.Value, i => i.Id == "trash" && i.Count == 2);
 
             string destination = TempDir.Create("drive");
             var result = await service.RunAsync(token, new DriveBackupOptions { AccountEmail = _google.Email, DestinationPath = destination });
@@ -58,6 +60,19 @@ namespace GmailBackupTool.Tests
             Assert.Equal(new[] { "first notes", "second notes" }, notes.OrderBy(n => n));
             Assert.Contains("Target ID: doc1", File.ReadAllText(tree[Find("Plan link.shortcut.txt")]));
             Assert.DoesNotContain(tree.Keys, k => k.Contains("old.txt") || k.Contains("team.txt"));
+
+            // A later run skips what the earlier one saved unchanged; the shared drive's trash stays out.
+            await Task.Delay(1100);
+            var again = await service.RunAsync(token, new DriveBackupOptions
+            {
+                AccountEmail = _google.Email, DestinationPath = destination, IncludeSharedDrives = true, CreateManifest = true
+            });
+            Assert.True(again.IsSuccess, again.ErrorMessage);
+            string rerun = Directory.GetDirectories(Path.Combine(destination, _google.Email, "Drive")).Single(d => d != run);
+            Assert.Equal(new[] { "Plan link.shortcut.txt", "Team Drive/team.txt", "manifest.json" }, Tree(rerun).Keys.OrderBy(k => k, StringComparer.Ordinal));
+            Assert.Equal(2, again.Value);
+            var manifest = Newtonsoft.Json.Linq.JArray.Parse(File.ReadAllText(Path.Combine(rerun, "manifest.json")));
+            Assert.Equal(new[] { "Plan link", "team.txt" }, manifest.Select(m => (string)m["name"]).OrderBy(n => n));
         }
 
         [Fact]
@@ -93,6 +108,7 @@ namespace GmailBackupTool.Tests
             Assert.Equal(4, lines.Count);
             Assert.Contains("Name", lines[0]);
             Assert.Contains(lines, l => l.Contains("alan@example.test"));
+            Assert.Contains(lines, l => l.EndsWith(",\"people/c1\""));
 
             string groupDest = TempDir.Create("group");
             var group = await service.RunAsync(token, new ContactBackupOptions
@@ -131,18 +147,20 @@ namespace GmailBackupTool.Tests
             string owner = File.ReadAllText(icsFiles.Single(f => File.ReadAllText(f).Contains("Design review")));
             Assert.Contains("DTSTART:20240305T090000Z", owner);
             Assert.Contains("DTSTART;VALUE=DATE:20240610", owner);
-            Assert.Contains("ada@example.test", owner);
+            Assert.Contains("ATTENDEE;CN=\"Lovelace, Ada\";PARTSTAT=ACCEPTED:MAILTO:ada@example.test", owner);
             Assert.Contains("TRIGGER:-PT15M", owner);
             Assert.Contains("https://meet.example.test/abc-defg-hij", owner);
 
+            // A second calendar named "Team" gets a file of its own.
             string csvDest = TempDir.Create("ics-csv");
             var csv = await service.RunAsync(token, new CalendarBackupOptions
             {
-                AccountEmail = _google.Email, DestinationPath = csvDest, ExportFormat = "CSV", SelectedCalendarIds = ids
+                AccountEmail = _google.Email, DestinationPath = csvDest, ExportFormat = "CSV",
+                SelectedCalendarIds = ids.Append("team-archive@group.calendar.google.com").ToList()
             });
-            Assert.Equal(6, csv.Value);
+            Assert.Equal(7, csv.Value);
             string allCsv = string.Concat(Directory.GetFiles(csvDest, "*.csv", SearchOption.AllDirectories).Select(File.ReadAllText));
-            foreach (string summary in new[] { "Design review", "Offsite", "Retro", "Standup", "Independence Day" })
+            foreach (string summary in new[] { "Design review", "Offsite", "Retro", "Standup", "Independence Day", "Archive sync" })
                 Assert.Contains(summary, allCsv);
 
             string rangeDest = TempDir.Create("range");

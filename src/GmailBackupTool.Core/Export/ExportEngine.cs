@@ -491,12 +491,12 @@ namespace GmailBackupTool.Core.Export
             var readResult = await _storage.ReadEmlAsync(
                 emlPath, token).ConfigureAwait(false);
 
-            if (readResult.IsFailure) return;
+            if (readResult.IsFailure) throw new IOException(readResult.ErrorMessage);
 
             var message = await LoadMimeMessageAsync(
                 readResult.Value, token).ConfigureAwait(false);
 
-            if (message == null) return;
+            if (message == null) throw new InvalidDataException("The message could not be parsed.");
 
             // Attachments are embedded in the output, not extracted to disk.
             var embedded = EmailAttachmentHelper.CollectEmbedded(message);
@@ -533,6 +533,7 @@ namespace GmailBackupTool.Core.Export
                 AppLogger.Warning(
                     "Export skipped for " + Path.GetFileName(emlPath) + " (" + format + ").",
                     ex);
+                throw;
             }
         }
 
@@ -658,6 +659,7 @@ namespace GmailBackupTool.Core.Export
             catch (Exception ex)
             {
                 AppLogger.Warning("Merged PDF export failed for " + destPath + ".", ex);
+                throw;
             }
         }
 
@@ -957,7 +959,7 @@ namespace GmailBackupTool.Core.Export
             if (start < 0)
                 return null;
 
-            start = html.IndexOf('>', start) + 1;
+            start += marker.Length;
             int end = html.IndexOf("</div>", start, StringComparison.OrdinalIgnoreCase);
             if (end < 0)
                 return null;

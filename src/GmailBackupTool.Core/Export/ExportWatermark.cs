@@ -229,6 +229,8 @@ namespace GmailBackupTool.Core.Export
         {
             if (entity is TextPart textPart)
             {
+                if (textPart.IsAttachment)
+                    return;
                 if (textPart.IsHtml)
                     textPart.Text = InjectIntoHtmlBody(textPart.Text);
                 else if (textPart.IsPlain)

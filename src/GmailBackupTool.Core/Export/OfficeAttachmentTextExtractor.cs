@@ -100,9 +100,11 @@ namespace GmailBackupTool.Core.Export
                     {
                         var sb = new StringBuilder();
                         bool inParagraph = false;
+                        bool onNextNode = false;
 
-                        while (reader.Read())
+                        while (onNextNode || reader.Read())
                         {
+                            onNextNode = false;
                             if (reader.NodeType != XmlNodeType.Element)
                                 continue;
 
@@ -110,6 +112,7 @@ namespace GmailBackupTool.Core.Export
                             if (local == "t")
                             {
                                 string chunk = reader.ReadElementContentAsString();
+                                onNextNode = true;
                                 if (!string.IsNullOrEmpty(chunk))
                                 {
                                     sb.Append(chunk);
@@ -180,7 +183,8 @@ namespace GmailBackupTool.Core.Export
                     }
 
                     if (runLength < 4)
-                        runLength = 0;
+                        sb.Length -= runLength;
+                    runLength = 0;
                 }
 
                 return TrimPreview(sb.ToString());

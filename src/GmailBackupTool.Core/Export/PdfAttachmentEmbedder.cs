@@ -137,7 +137,7 @@ namespace GmailBackupTool.Core.Export
                 else
                     sb.Append("<div style='color:#5f7a99;font-size:12px;'>Image too large to embed in this PDF.</div>");
             }
-            else if (IsPdfAttachment(att))
+            else if (TryNormalizePdfBytes(att.Data) != null)
             {
                 sb.Append("<div style='color:#5f7a99;font-size:12px;'>PDF attachment pages are merged into this file after the email. The original PDF is also attached in the PDF attachments panel.</div>");
             }

@@ -100,8 +100,9 @@ namespace GmailBackupTool.Core.Export
                 namesArray.Elements.Add(fileSpec.Reference);
                 return true;
             }
-            catch
+            catch (Exception ex)
             {
+                GmailBackupTool.Common.Helpers.AppLogger.Warning("PDF portable attachment skipped: " + att.FileName + ".", ex);
                 return false;
             }
         }

@@ -173,7 +173,7 @@ namespace GmailBackupTool.Core.GoogleApis
                 if (selectedFormat == "ICS")
                 {
                     // Write per-calendar file
-                    var safeName = SanitizeFileName(calName);
+                    var safeName = UniqueFileStem(exportRoot, SanitizeFileName(calName), ".ics");
                     File.WriteAllText(
                         Path.Combine(exportRoot, safeName + ".ics"),
                         BuildIcs(events, calName, options),
@@ -181,7 +181,7 @@ namespace GmailBackupTool.Core.GoogleApis
                 }
                 else if (selectedFormat == "CSV")
                 {
-                    var safeName = SanitizeFileName(calName);
+                    var safeName = UniqueFileStem(exportRoot, SanitizeFileName(calName), ".csv");
                     File.WriteAllText(
                         Path.Combine(exportRoot, safeName + ".csv"),
                         BuildCsv(events, options),
@@ -403,7 +403,7 @@ namespace GmailBackupTool.Core.GoogleApis
                             if (!string.IsNullOrEmpty(email))
                             {
                                 var line = "ATTENDEE";
-                                if (!string.IsNullOrEmpty(name2)) line += $";CN={name2}";
+                                if (!string.IsNullOrEmpty(name2)) line += $";CN={IcsParam(name2)}";
                                 line += $";PARTSTAT={MapPartStat(status)}";
                                 if (isOrg) line += ";ROLE=CHAIR";
                                 line += $":MAILTO:{email}";
@@ -419,7 +419,7 @@ namespace GmailBackupTool.Core.GoogleApis
                         if (!string.IsNullOrEmpty(oEmail))
                         {
                             sb.Append("ORGANIZER");
-                            if (!string.IsNullOrEmpty(oName)) sb.Append($";CN={oName}");
+                            if (!string.IsNullOrEmpty(oName)) sb.Append($";CN={IcsParam(oName)}");
                             sb.AppendLine($":MAILTO:{oEmail}");
                         }
                     }
@@ -612,5 +612,17 @@ namespace GmailBackupTool.Core.GoogleApis
                 name = name.Replace(c, '_');
             return name.Length > 60 ? name.Substring(0, 60) : name;
         }
+
+        /// <summary>The stem itself, or "stem (2)", "stem (3)"… when a calendar of the same name was already written.</summary>
+        private static string UniqueFileStem(string folder, string stem, string extension)
+        {
+            var unique = stem;
+            for (int n = 2; File.Exists(Path.Combine(folder, unique + extension)); n++)
+                unique = $"{stem} ({n})";
+            return unique;
+        }
+
+        /// <summary>An ICS parameter value (RFC 5545 3.2), quoted; a double quote cannot stand inside one.</summary>
+        private static string IcsParam(string value) => "\"" + value.Replace("\"", "'") + "\"";
     }
 }

@@ -475,7 +475,7 @@ namespace GmailBackupTool.Core.GoogleApis
                     Csv(string.Join("; ", OrganizationValues(c))),
                     Csv(string.Join("; ", BirthdayValues(c))),
                     Csv(string.Join("; ", Values(c, "biographies", "value"))),
-                    Csv(GetResourceType(c["resourceName"]?.Value<string>()))));
+                    Csv(c["resourceName"]?.Value<string>())));
             }
 
             return sb.ToString();

@@ -265,6 +265,10 @@ namespace GmailBackupTool.Core.GoogleApis
             Directory.CreateDirectory(options.DestinationPath);
             var exportRoot = BuildExportRoot(options.DestinationPath, options.AccountEmail);
             Directory.CreateDirectory(exportRoot);
+            var previousRoots = Directory.GetDirectories(Path.GetDirectoryName(exportRoot))
+                .Where(d => !string.Equals(d, exportRoot, StringComparison.OrdinalIgnoreCase))
+                .OrderByDescending(d => d, StringComparer.Ordinal)
+                .ToList();
 
             var filesResult = await FetchAllFilesAsync(accessToken, options, token).ConfigureAwait(false);
             if (filesResult.IsFailure)
@@ -365,9 +369,12 @@ namespace GmailBackupTool.Core.GoogleApis
                 var targetName = SanitizeFileName(file.Name) + (exportInfo.IsGoogleNative ? exportInfo.Extension : string.Empty);
                 var targetPath = GetAvailablePath(Path.Combine(targetFolder, targetName), options.KeepDuplicateNames);
 
-                if (options.SkipUnchangedFiles && File.Exists(targetPath))
+                var previousPath = options.SkipUnchangedFiles
+                    ? previousRoots.Select(r => Path.Combine(r, MakeRelativePath(exportRoot, targetPath))).FirstOrDefault(File.Exists)
+                    : null;
+                if (previousPath != null)
                 {
-                    var existingWrite = new FileInfo(targetPath).LastWriteTimeUtc;
+                    var existingWrite = new FileInfo(previousPath).LastWriteTimeUtc;
                     var remoteWrite = ParseModifiedTime(file.ModifiedTime);
                     if (existingWrite >= remoteWrite)
                     {
@@ -380,7 +387,7 @@ namespace GmailBackupTool.Core.GoogleApis
                 Result result;
                 if (exportInfo.IsGoogleNative)
                 {
-                    result = await ExportGoogleNativeAsync(accessToken, file.Id, exportInfo.MimeType, targetPath, token).ConfigureAwait(false);
+                    result = await ExportGoogleNativeAsync(accessToken, file.Id, exportInfo.MimeType, targetPath, token, file.ExportLinks?[exportInfo.MimeType]?.Value<string>()).ConfigureAwait(false);
                 }
                 else
                 {
@@ -399,6 +406,11 @@ namespace GmailBackupTool.Core.GoogleApis
                 AddManifestEntry(manifest, file, targetPath, exportRoot, exportInfo.IsGoogleNative ? "export" : "download", exportInfo.MimeType);
                 processed++;
                 ReportDriveProgress(progress, totalFiles, processed, exported, file.Name, "Exported " + file.Name);
+            }
+
+            if (options.CreateManifest)
+            {
+                File.WriteAllText(Path.Combine(exportRoot, "manifest.json"), manifest.ToString(Formatting.Indented), Encoding.UTF8);
             }
 
             progress?.Report(new DriveBackupProgressInfo
@@ -450,7 +462,7 @@ namespace GmailBackupTool.Core.GoogleApis
                 {
                     foreach (var drive in drivesResult.Value)
                     {
-                        var driveResult = await FetchFilesPagedAsync(accessToken, null, drive.Id, token).ConfigureAwait(false);
+                        var driveResult = await FetchFilesPagedAsync(accessToken, options.IncludeTrash ? null : "trashed=false", drive.Id, token).ConfigureAwait(false);
                         if (driveResult.IsSuccess)
                         {
                             foreach (var file in driveResult.Value)
@@ -460,7 +472,15 @@ namespace GmailBackupTool.Core.GoogleApis
                                 seen[file.Id] = file;
                             }
                         }
+                        else
+                        {
+                            return Result<List<DriveFileInfo>>.Fail(driveResult.ErrorMessage);
+                        }
                     }
+                }
+                else
+                {
+                    return Result<List<DriveFileInfo>>.Fail(drivesResult.ErrorMessage);
                 }
             }
 
@@ -478,7 +498,7 @@ namespace GmailBackupTool.Core.GoogleApis
                           "?pageSize=1000" +
                           "&supportsAllDrives=true" +
                           "&includeItemsFromAllDrives=true" +
-                          "&fields=nextPageToken,files(id,name,mimeType,parents,modifiedTime,size,trashed,starred,shared,shortcutDetails)";
+                          "&fields=nextPageToken,files(id,name,mimeType,parents,modifiedTime,size,trashed,starred,shared,ownedByMe,shortcutDetails,exportLinks)";
 
                 if (!string.IsNullOrEmpty(query))
                 {
@@ -555,7 +575,8 @@ namespace GmailBackupTool.Core.GoogleApis
 
                     if (!response.IsSuccessStatusCode)
                     {
-                        return Result<List<SharedDriveInfo>>.Ok(all);
+                        var googleMessage = TryGetGoogleError(body);
+                        return Result<List<SharedDriveInfo>>.Fail(NormalizeScopeError(googleMessage ?? $"HTTP {(int)response.StatusCode}", "Could not fetch shared drives"));
                     }
 
                     JObject json;
@@ -565,7 +586,7 @@ namespace GmailBackupTool.Core.GoogleApis
                     }
                     catch (JsonException)
                     {
-                        return Result<List<SharedDriveInfo>>.Ok(all);
+                        return Result<List<SharedDriveInfo>>.Fail("Could not fetch shared drives: Google returned invalid JSON.");
                     }
 
                     var drivesToken = json["drives"] as JArray;
@@ -814,13 +835,13 @@ namespace GmailBackupTool.Core.GoogleApis
             return await SaveHttpResponseAsync(accessToken, url, targetPath, token).ConfigureAwait(false);
         }
 
-        private static async Task<Result> ExportGoogleNativeAsync(string accessToken, string fileId, string mimeType, string targetPath, CancellationToken token)
+        private static async Task<Result> ExportGoogleNativeAsync(string accessToken, string fileId, string mimeType, string targetPath, CancellationToken token, string exportLink = null)
         {
             var url = FilesEndpoint + "/" + Uri.EscapeDataString(fileId) + "/export?mimeType=" + Uri.EscapeDataString(mimeType);
             var result = await SaveHttpResponseAsync(accessToken, url, targetPath, token).ConfigureAwait(false);
             if (result.IsFailure && result.ErrorMessage != null && result.ErrorMessage.IndexOf("exportSizeExceeded", StringComparison.OrdinalIgnoreCase) >= 0)
             {
-                var fallbackUrl = FilesEndpoint + "/" + Uri.EscapeDataString(fileId) + "?alt=media&supportsAllDrives=true";
+                var fallbackUrl = exportLink ?? FilesEndpoint + "/" + Uri.EscapeDataString(fileId) + "?alt=media&supportsAllDrives=true";
                 return await SaveHttpResponseAsync(accessToken, fallbackUrl, targetPath, token).ConfigureAwait(false);
             }
 
@@ -969,6 +990,7 @@ namespace GmailBackupTool.Core.GoogleApis
             public string SharedDriveName { get; set; }
             public string ShortcutTargetId { get; set; }
             public string ShortcutTargetMime { get; set; }
+            public JObject ExportLinks { get; set; }
             public bool IsShared { get; set; }
             public bool IsStarred { get; set; }
             public bool IsTrashed { get; set; }
@@ -985,7 +1007,8 @@ namespace GmailBackupTool.Core.GoogleApis
                     Parents = (obj["parents"] as JArray)?.Select(p => p.Value<string>()).Where(p => !string.IsNullOrWhiteSpace(p)).ToList() ?? new List<string>(),
                     ShortcutTargetId = (obj["shortcutDetails"] as JObject)?["targetId"]?.Value<string>(),
                     ShortcutTargetMime = (obj["shortcutDetails"] as JObject)?["targetMimeType"]?.Value<string>(),
-                    IsShared = obj["shared"]?.Value<bool>() ?? false,
+                    ExportLinks = obj["exportLinks"] as JObject,
+                    IsShared = (obj["shared"]?.Value<bool>() ?? false) && !(obj["ownedByMe"]?.Value<bool>() ?? false),
                     IsStarred = obj["starred"]?.Value<bool>() ?? false,
                     IsTrashed = obj["trashed"]?.Value<bool>() ?? false
                 };

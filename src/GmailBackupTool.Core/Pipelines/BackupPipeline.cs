@@ -147,7 +147,7 @@ namespace GmailBackupTool.Core.Pipelines
             }
             else
             {
-                int finalPct = _totalEmails > 0 ? CalcPercent() : (_emailsProcessed > 0 ? 100 : 0);
+                int finalPct = _totalEmails > 0 || _emailsProcessed > 0 ? 100 : 0;
                 Report(progress, "Backup completed successfully.", finalPct);
             }
         }
@@ -314,7 +314,9 @@ namespace GmailBackupTool.Core.Pipelines
                             if (EstimateMessageSize(message!) > LargeMessageBytesThreshold &&
                                 degreeOfParallelism > 1)
                             {
-                                degreeOfParallelism = 1;
+                                // Hold the other slots for the rest of the batch, so saves run one at a time.
+                                for (; degreeOfParallelism > 1; degreeOfParallelism--)
+                                    await batchSem.WaitAsync(token).ConfigureAwait(false);
                             }
 
                             batchTasks.Add(ProcessOneWithThrottleAsync(
@@ -550,23 +552,34 @@ namespace GmailBackupTool.Core.Pipelines
 
             // Serialize message to EML bytes
             byte[] emlBytes;
+            DateTime dateSent;
+            GmailBackupTool.Common.Helpers.Result<(string FilePath, string FileHash)> saveResult;
+            try
+            {
             using (var mem = new MemoryStream())
             {
                 await message.WriteToAsync(mem, token).ConfigureAwait(false);
                 emlBytes = mem.ToArray();
             }
 
-            var dateSent = message.Date.DateTime == DateTime.MinValue
+            dateSent = message.Date.DateTime == DateTime.MinValue
                 ? DateTime.UtcNow
                 : message.Date.DateTime;
 
-            var saveResult = await _storage.SaveEmlAsync(
+            saveResult = await _storage.SaveEmlAsync(
                 _options.AccountId,
                 folder.FullPath,
                 uid.Id,
                 dateSent,
                 emlBytes,
                 token).ConfigureAwait(false);
+            }
+            catch
+            {
+                // Nothing was stored: the free-edition slot goes back.
+                _freeTierLimiter.ReleaseSlot();
+                throw;
+            }
 
             if (saveResult.IsFailure)
             {
@@ -739,9 +752,7 @@ namespace GmailBackupTool.Core.Pipelines
         private void UpdateSpeedWindow()
         {
             long nowMs = _globalSw.ElapsedMilliseconds;
-            int doneNow = _commercialPolicy.IsFreeEdition
-                ? _freeTierLimiter.ProcessedCount
-                : _emailsDone;
+            int doneNow = ProgressDoneCount();
             _speedWindow.Enqueue((nowMs, doneNow, _totalBytesProcessed));
             while (_speedWindow.Count > 1 && (nowMs - _speedWindow.Peek().ms) > SpeedWindowMs)
                 _speedWindow.Dequeue();

@@ -354,7 +354,7 @@ namespace GmailBackupTool.Core.Export.Pst
         {
             var id = new List<byte>(new byte[4]);
             id.AddRange(new byte[] { 0x81, 0x2B, 0x1F, 0xA4, 0xBE, 0xA3, 0x10, 0x19, 0x9D, 0x6E, 0x00, 0xDD, 0x01, 0x0F, 0x54, 0x02 });
-            id.AddRange(new byte[] { 0x00, 0x00, 0x00, 0x80 | 0x01 });
+            id.AddRange(new byte[] { 0x00, 0x00, 0x01, 0x80 });
             foreach (string s in new[] { displayName, "SMTP", address })
                 id.AddRange(Encoding.Unicode.GetBytes((s ?? string.Empty) + "\0"));
             return id.ToArray();
