@@ -173,17 +173,17 @@ namespace GmailBackupTool.Core.GoogleApis
                 if (selectedFormat == "ICS")
                 {
                     // Write per-calendar file
-                    var safeName = UniqueFileStem(exportRoot, SanitizeFileName(calName), ".ics");
+                    var safeName = SanitizeFileName(calName);
                     File.WriteAllText(
-                        Path.Combine(exportRoot, safeName + ".ics"),
+                        GoogleDriveBackupService.GetAvailablePath(Path.Combine(exportRoot, safeName + ".ics"), true),
                         BuildIcs(events, calName, options),
                         System.Text.Encoding.UTF8);
                 }
                 else if (selectedFormat == "CSV")
                 {
-                    var safeName = UniqueFileStem(exportRoot, SanitizeFileName(calName), ".csv");
+                    var safeName = SanitizeFileName(calName);
                     File.WriteAllText(
-                        Path.Combine(exportRoot, safeName + ".csv"),
+                        GoogleDriveBackupService.GetAvailablePath(Path.Combine(exportRoot, safeName + ".csv"), true),
                         BuildCsv(events, options),
                         System.Text.Encoding.UTF8);
                 }
@@ -611,15 +611,6 @@ namespace GmailBackupTool.Core.GoogleApis
             foreach (var c in Path.GetInvalidFileNameChars())
                 name = name.Replace(c, '_');
             return name.Length > 60 ? name.Substring(0, 60) : name;
-        }
-
-        /// <summary>The stem itself, or "stem (2)", "stem (3)"… when a calendar of the same name was already written.</summary>
-        private static string UniqueFileStem(string folder, string stem, string extension)
-        {
-            var unique = stem;
-            for (int n = 2; File.Exists(Path.Combine(folder, unique + extension)); n++)
-                unique = $"{stem} ({n})";
-            return unique;
         }
 
         /// <summary>An ICS parameter value (RFC 5545 3.2), quoted; a double quote cannot stand inside one.</summary>

@@ -914,7 +914,7 @@ namespace GmailBackupTool.Core.GoogleApis
             });
         }
 
-        private static string GetAvailablePath(string path, bool keepDuplicateNames)
+        internal static string GetAvailablePath(string path, bool keepDuplicateNames)
         {
             if (!keepDuplicateNames || !File.Exists(path))
             {
